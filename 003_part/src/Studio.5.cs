@@ -1,0 +1,145 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.IO;
+using System.Net;
+using System.Net.Cache;
+using System.Threading.Tasks;
+using System.Text.RegularExpressions;
+using System.Web.Script.Serialization;
+using System.Windows.Forms;
+
+partial class Studio : Form {
+ private string Lhm() => hardware.Send(6, 0, 0, 0);
+ private string Hm() => hardware.Send(5, 0, 0, 0);
+ private sealed class PulseRelease {
+  public Version Version;
+  public string Hash;
+  public bool Installer;
+  /// <summary>
+  /// For example, version 0.15.3 with Installer set gives "Pulse1993-0.15.3-x64.msi".
+  /// </summary>
+  public string FileName { get { return "Pulse1993-" + Version + (Installer ? "-x64.msi" : "-Windows-x64.zip"); } }
+  public static PulseRelease Parse(string json) {
+   var m = new JavaScriptSerializer().Deserialize<Dictionary<string,string>>(json);
+   Version v; string h;
+   if(m==null || !m.TryGetValue("version", out h) || !Version.TryParse(h, out v) || v.Build<0 || v.Revision!=-1 || v.ToString()!=h || !m.TryGetValue("sha256", out h) || h==null || !Regex.IsMatch(h,"^[a-fA-F0-9]{64}$")) throw new InvalidDataException("Versão inválida.");
+   string installer; bool has = m.TryGetValue("installerSha256", out installer);
+   if(has && (installer==null || !Regex.IsMatch(installer,"^[a-fA-F0-9]{64}$"))) throw new InvalidDataException("Instalador inválido.");
+   // When installerSha256 is present it replaces the zip hash, and the release switches to the
+   // .msi file name.
+   return new PulseRelease{Version=v, Hash=has?installer:h, Installer=has};
+  }
+ }
+ private static PulseRelease New() {
+  var request = (HttpWebRequest)WebRequest.Create("https://updates.example/updates/latest.json");
+  // Connecting and reading are each limited to 12 s. Redirects are not followed, so only a
+  // response from this exact URL gets parsed.
+  request.Timeout = 12000; request.ReadWriteTimeout = 12000; request.AllowAutoRedirect = false;
+  // NoCacheNoStore forces a fresh copy of latest.json on every check.
+  request.CachePolicy = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
+  using(var response=(HttpWebResponse)request.GetResponse())
+  using(var reader=new StreamReader(response.GetResponseStream())) return PulseRelease.Parse(reader.ReadToEnd());
+ }
+ private async Task CheckUpdates(bool manual) {
+  // Stops a manual and a timed check from running at the same time. The finally block always
+  // clears the flag.
+  if(checkingUpdate || IsDisposed) return;
+  checkingUpdate=true;
+  if(manual) updateStatus.Text="Consultando atualizações…";
+  try {
+   PulseRelease release = await Task.Run(New);
+   // The form may have closed while the request was running, so its controls must not be touched
+   // afterwards.
+   if(IsDisposed || Disposing) return;
+   availableRelease = IsNewer(release) ? release : null;
+   downloadUpdate.Visible = availableRelease!=null;
+   if(availableRelease==null) { updateStatus.Text="O Pulse está atualizado · 0.15.2"; return; }
+   string version=release.Version.ToString();
+   updateStatus.Text="Atualização disponível: " + version;
+   // Automatic checks announce each version only once. Manual checks only update the status text.
+   if(!manual && announcedVersion!=version) {
+    announcedVersion=version;
+    // When the window is hidden or minimised, a tray balloon is used instead of a modal prompt.
+    if(!Visible || WindowState==FormWindowState.Minimized) tray.ShowBalloonTip(10000,"Pulse 1993 · Atualização","A versão " + version + " está disponível. Clique para baixar.",ToolTipIcon.Info);
+    else if(MessageBox.Show(this,"A versão "+version+" está disponível. Deseja baixar o pacote agora?","Atualização do Pulse 1993",MessageBoxButtons.YesNo,MessageBoxIcon.Asterisk)==DialogResult.Yes) await SaveUpdate();
+   }
+  } catch(Exception) { if(!IsDisposed && manual) updateStatus.Text="Não foi possível verificar. Tente novamente."; }
+  finally { checkingUpdate=false; }
+ }
+ private async void DownloadUpdate() {
+  if(availableRelease==null) return;
+  ShowFull();
+  await SaveUpdate();
+ }
+ private void crit(object sender, FormClosingEventArgs e) {
+  // Effects are stopped before fan control is handed back.
+  stopEffects=true;
+  // Iterates over a copy, so any change to manual during the loop does not break enumeration.
+  foreach(int i in new List<int>(manual)) {
+   // The first failure cancels closing and stops the loop, leaving the app open rather than
+   // exiting with a fan still under manual control.
+   try { Restore(i); } catch(Exception ex) { e.Cancel=true; MessageBox.Show("Falha ao restaurar controle automático: "+ex.Message); return; }
+  }
+ }
+ private void cls(object p, FormClosedEventArgs e) {
+  timer.Stop();
+  opened.Clear();
+  if(nv) nvmlShutdown();
+ }
+ private sealed class WidgetPlacement {
+  public WidgetType Type; public Point Position;
+  public WidgetPlacement(WidgetType type, Point position) { Type=type; Position=position; }
+ }
+ private sealed class IntegratedLight {
+  public string Name; public Func<Color,Task> Apply; public override string ToString() { return Name; }
+ }
+ private sealed class SmoothPanel : Panel {
+  public SmoothPanel() { DoubleBuffered=true; ResizeRedraw=true; }
+ }
+ public sealed class LightChoice { public string Mode { get; set; } public int Rgb { get; set; } }
+ public sealed class LegacyLights { public string Effect { get; set; } public Dictionary<string,int> Colors { get; set; } }
+ private sealed class Wordmark : Panel {
+  public Wordmark() { DoubleBuffered=true; }
+  protected override void OnPaint(PaintEventArgs e) {
+   base.OnPaint(e); Graphics g=e.Graphics; g.SmoothingMode=SmoothingMode.AntiAlias;
+   using(var brush=new SolidBrush(mint))
+   using(var noto=new Font(brandFamily,37f,FontStyle.Regular,GraphicsUnit.Pixel)) {
+    g.DrawString("Pulse",noto,brush,0f,-3f,StringFormat.GenericTypographic);
+    // The digit transforms are saved here and restored after drawing, so the "Pulse" text stays
+    // unaffected.
+    var state=g.Save(); g.TranslateTransform(8f,46f); g.ScaleTransform(.71f,.71f);
+    using(var skew=new Matrix(1f,0f,-.09f,1f,0f,0f)) g.MultiplyTransform(skew);
+    var segments=new[]{new Rectangle(2,0,9,2),new Rectangle(11,2,2,7),new Rectangle(11,11,2,7),new Rectangle(2,18,9,2),new Rectangle(0,11,2,7),new Rectangle(0,2,2,7),new Rectangle(2,9,9,2)};
+    // Each value is a 7-bit mask over segments, where bit n fills segments[n]. For example, 6 sets
+    // bits 1 and 2, which are the two right-hand segments.
+    var glyphs=new[]{6,111,111,79};
+    // Each glyph advances 16 units (before the 0.71 scale) to the right.
+    for(int x=0;x<glyphs.Length;x++) { int bits=glyphs[x]; for(int bit=0;bit<7;bit++) if((bits&(1<<bit))!=0) g.FillRectangle(brush,segments[bit]); g.TranslateTransform(16,0); }
+    g.Restore(state);
+   }
+  }
+ }
+ private sealed class GlassButton : Button {
+  public bool Selected;
+  private bool hover;
+  public GlassButton() { FlatStyle=FlatStyle.Flat; FlatAppearance.BorderSize=0; Width=148; Height=42; Margin=new Padding(0,2,0,2); Cursor=Cursors.Hand; DoubleBuffered=true; }
+  protected override void OnMouseEnter(EventArgs e) { base.OnMouseEnter(e); hover=true; Invalidate(); }
+  protected override void OnMouseLeave(EventArgs e) { base.OnMouseLeave(e); hover=false; Invalidate(); }
+  protected override void OnPaint(PaintEventArgs e) {
+   Graphics g=e.Graphics; g.Clear(rail); g.SmoothingMode=SmoothingMode.AntiAlias;
+   Rectangle r=new Rectangle(1,1,Width-3,Height-3);
+   using(var path=new GraphicsPath()) {
+    // The 21-unit arcs round all four corners of the button outline.
+    path.AddArc(r.Left,r.Top,21,21,180,90); path.AddArc(r.Right-21,r.Top,21,21,270,90); path.AddArc(r.Right-21,r.Bottom-21,21,21,0,90); path.AddArc(r.Left,r.Bottom-21,21,21,90,90); path.CloseFigure();
+    Color color = Selected ? Studio.Mix(SelectedNavColor(),mint,16) : Color.FromArgb(hover?55:42,hover?63:49,hover?74:60);
+    using(var fill=new LinearGradientBrush(r,color,Selected ? SelectedNavColor() : surface,90)) g.FillPath(fill,path);
+    using(var border=new LinearGradientBrush(r,Selected?mint:Color.FromArgb(125,145,153),Color.FromArgb(47,61,74),70)) using(var pen=new Pen(border,Focused?2:1)) g.DrawPath(pen,path);
+   }
+   using(var text=new SolidBrush(Selected?mint:ink)) using(var font=new Font(brandFamily,13f,FontStyle.Regular,GraphicsUnit.Pixel)) using(var format=new StringFormat{LineAlignment=StringAlignment.Center}) g.DrawString(Text,font,text,new RectangleF(13,0,Width-19,Height),format);
+   // The focus rectangle is drawn only when Windows asks for keyboard focus cues.
+   if(Focused && ShowFocusCues) ControlPaint.DrawFocusRectangle(g,new Rectangle(7,6,Width-14,Height-12),ink,rail);
+  }
+ }
+}
