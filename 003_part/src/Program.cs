@@ -284,114 +284,17 @@ internal partial class Studio : Form {
         mode.Items.AddRange(new object[] { "Painel de sensores", "Espelhar janela do Pulse 1993" });
         mode.SelectedIndex = 0; p.Controls.Add(mode);
         Label status = new Label();
-        bool running = false, busy = false, closed = false; int frames = 0;
-        HidStream lcd = null; Stopwatch retryClock = Stopwatch.StartNew();
-        long retryAt = 0; int failures = 0;
-        // Stops frame output first, then awaits the device close, then clears the handle.
-        Func<Task> disconnect = async delegate {
-            running = false; if (lcd != null) await lcd.CloseAsync(); lcd = null;
-        };
+        // The session sends the dashboard or the mirrored window as 800x480 frames, with backoff
+        // between reconnections.
+        UsbScreenSession session = new UsbScreenSession { mode = mode, status = status, owner = this, retryClock = Stopwatch.StartNew() };
+        session.disconnect = session.DisconnectAsync; session.frame = session.SendFrameAsync;
         Button button = ActionButton(p, "Ativar tela USB", delegate { });
+        button.Click += session.OnToggle; session.button = button;
         Status(p, status);
-        Func<Task> frame = async delegate {
-            if (closed) return;
-            // The shared busy flag keeps a frame, the retry timer and the button click from
-            // running at the same time.
-            if (!running || busy) return;
-            // A local copy is taken so the frame keeps the device it started with even if the
-            // disconnect handler clears the shared field during an await.
-            HidStream owned = lcd; if (owned == null) return;
-            if (ClientSize.Width < 1) { status.Text = "Janela muito reduzida para o espelhamento."; return; }
-            busy = true;
-            try {
-                int size = 294;
-                using (Bitmap card = new Bitmap(size, size, PixelFormat.Format24bppRgb)) {
-                    if (MirrorAvailable(mode.SelectedIndex, Visible, WindowState)) {
-                        using (Graphics layer = Graphics.FromImage(card)) {
-                            layer.InterpolationMode = InterpolationMode.HighQualityBicubic;
-                            using (SolidBrush background = new SolidBrush(surface)) layer.FillEllipse(background, 0, 0, size, size);
-                            StringBuilder readNames = new StringBuilder(), readValues = new StringBuilder();
-                            foreach (SensorReading reading in Studio.sensorReadings) {
-                                readNames.Append(reading.Name + "|");
-                                readValues.Append((reading.Value == null ? "—" : reading.Value.Value.ToString("0.#") + " " + reading.Unit) +
-                                    (reading.Secondary == null ? "" : " · " + reading.Secondary.Value.ToString("0.#") + " W") + "|");
-                            }
-                            // Every entry ends with '|', so the split yields one trailing empty
-                            // element beyond the sensor count.
-                            string[] names = readNames.ToString().Split('|'), values = readValues.ToString().Split('|');
-                            string cpu = cpuLoad == null ? "—" : cpuLoad.Value.ToString("0.#") + " %";
-                            string gpu = gpuLoad == null ? "—" : gpuLoad.Value.ToString("0.#") + " %";
-                            DrawUsbDashboard(layer, DateTime.Now, EngineValue(cpuTemperature, "temperature"), cpu,
-                                EngineValue(gpuTemperature, "temperature"), gpu, names, values);
-                        }
-                    } else {
-                        using (Graphics art = Graphics.FromImage(card)) { art.SmoothingMode = SmoothingMode.AntiAlias; DrawTray(art, new Rectangle(0, 0, size, size)); }
-                        using (Graphics framePixels = Graphics.FromImage(card)) DrawUsbMirror(framePixels, new Size(size, size));
-                    }
-                    frames++;
-                    // Only the first frame and then every 60th frame go on to the device; the
-                    // frames in between are drawn and counted but not sent.
-                    if (frames > 1 && frames % 60 != 1) { status.Text = "Espelhamento ativo."; return; }
-                    HidReport report = owned.CreateReport();
-                    // The same report header bytes are written for every chunk; only the payload
-                    // from byte 11 onward changes per chunk.
-                    report.Data.Write(0, (byte)0); report.Data.Write(1, (byte)101); report.Data.Write(2, (byte)0); report.Data.Write(3, (byte)0);
-                    report.Data.Write(4, (byte)102); report.Data.Write(5, (byte)1); report.Data.Write(6, (byte)32);
-                    report.Data.Write(7, (byte)31); report.Data.Write(8, (byte)0); report.Data.Write(9, (byte)72); report.Data.Write(10, (byte)0);
-                    const int chunk = 1016;
-                    // The picture is sent in chunks of 1016 pixels; the last chunk holds only the
-                    // remainder, e.g. 294×294 = 86436 pixels gives 85 chunks of 1016 and one of
-                    // 76.
-                    for (int pixelStart = 0, offset = 0; pixelStart < size * size; pixelStart += chunk, offset += chunk * 3) {
-                        int count = Math.Min(chunk, size * size - pixelStart);
-                        byte[] data = new byte[3 * count];
-                        for (int pixel = 0; pixel < count; pixel++) {
-                            int col = (pixelStart + pixel) % size, row = (pixelStart + pixel) / size; Color c = card.GetPixel(col, row);
-                            // Each channel is scaled down to 5, 6 and 5 bits (blue, green, red),
-                            // e.g. a red of 255 becomes 31 and a green of 128 becomes 31.
-                            int at = pixel * 3; data[at] = (byte)(c.B * 31 / 255); data[at + 1] = (byte)(c.G * 63 / 255); data[at + 2] = (byte)(c.R * 31 / 255);
-                        }
-                        for (int i = 0; i < count * 4; i++) report.Data.Write(11 + i, RgbByte(data, offset + i));
-                        byte[] unsigned = new byte[count * 2]; Array.Copy(data, offset, unsigned, 0, unsigned.Length);
-                        IBuffer buffer = unsigned.AsBuffer();
-                        ArraySegment<byte> buffered = new ArraySegment<byte>(buffer.ToArray());
-                        await owned.WriteReportAsync(report, buffered.Array);
-                    }
-                }
-                status.Text = "Tela USB atualizada.";
-            } catch (Exception error) { failures++; running = false; status.Text = "Erro ao atualizar a tela: " + error.Message; }
-            finally { busy = false; }
-        };
         Timer tick = new Timer { Interval = 1000 };
-        tick.Tick += async delegate {
-            // The retry timer stays quiet while the screen is running or until the retry delay set
-            // after a failed start has passed.
-            if (closed || busy || running || retryClock.ElapsedMilliseconds < retryAt) return;
-            busy = true;
-            try {
-                // After three failed frames the device handle is dropped so the next start opens
-                // the device again.
-                if (failures >= 3) { lcd = null; failures = 0; }
-                if (await StartUsbScreen(disconnect, frame, status)) failures = 0;
-                else {
-                    // A failed start waits three seconds before the timer tries again.
-                    lcd = null; busy = false; retryAt = retryClock.ElapsedMilliseconds + 3000; if (failures == 0) button.Enabled = true;
-                    return;
-                }
-                return;
-            } catch (Exception) { status.Text = "Tela USB não detectada. Tentarei novamente."; lcd = null; button.Enabled = true; }
-            finally { busy = false; }
-        };
+        tick.Tick += session.OnTick; session.tick = tick;
         tick.Start();
-        button.Click += async delegate {
-            busy = true; try { button.Enabled = false;
-                if (await StartUsbScreen(disconnect, frame, status)) failures = 0; else button.Enabled = true;
-            } catch (Exception error) { status.Text = "Tela USB não detectada: " + error.Message; button.Enabled = true; }
-            finally { busy = false; }
-        };
-        // Closing the form stops retries and closes the device; errors while closing are swallowed
-        // so form shutdown goes on.
-        FormClosed += delegate { closed = true; tick.Dispose(); if (lcd != null) try { lcd.Close(); } catch { } };
+        FormClosed += session.OnFormClosed;
     }
     private static void Launch() {
         using (Mutex primary = new Mutex(false, "Local\\PulseStudio.Main"))

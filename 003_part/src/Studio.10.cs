@@ -207,6 +207,6 @@ internal partial class Studio : Form
 
     private async void RefreshCpu()
     {
-        await PollCpu(true);
+        await Poll(true);
     }
 }

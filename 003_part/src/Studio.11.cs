@@ -135,12 +135,13 @@ internal partial class Studio : Form
         {
         var page = sender as FlowLayoutPanel;
         var detected = (FlowLayoutPanel)page.Controls["forgeDetected"]; var notes = (TextBox)page.Controls["forgeNotes"]; var result = (Label)page.Controls["forgeResult"];
-        Command("Salvar componentes", delegate { using (RegistryKey key = Registry.CurrentUser.CreateSubKey(settingsPath)) key.SetValue("Componentes", notes.Text); result.Text = "Componentes salvos."; });
+        page.Controls.Add(Command("Salvar componentes", delegate { using (RegistryKey key = Registry.CurrentUser.CreateSubKey(settingsPath)) key.SetValue("Componentes", notes.Text); result.Text = "Componentes salvos."; }));
         EventHandler inventory = async delegate
             {
             string text = await Task.Run(() => Studio.Inventory(false));
             if (IsDisposed) return;
             Action resize = delegate { int width = Math.Max(180, page.ClientSize.Width - page.Padding.Horizontal - 42); foreach (Control item in detected.Controls) item.MaximumSize = new Size(width, 0); };
+            detected.Controls.Clear();
             // Inventory text is split into blocks at blank lines. Each block's first line becomes
             // a bold header and the remaining lines its body.
             foreach (string part in text.Trim().Split(new[] { Environment.NewLine + Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries))

@@ -27,7 +27,7 @@ partial class Studio : Form
         try {
             // Animation must stop first, or its timer would repaint targets over the colours being
             // sent.
-            await StopAnimation();
+            await StopEffects();
             if (off) await DiscoverLighting();
             var effects = json.Deserialize<Dictionary<string, LightChoice>>(draftJson);
             if (off) {
@@ -42,7 +42,7 @@ partial class Studio : Form
                 if (IsDisposed || Disposing) return;
                 try {
                     var effect = item.Value;
-                    if (!await NativeEffect(item.Key, effect)) {
+                    if (!await StartNativeEffect(item.Key, effect)) {
                         await PaintTarget(item.Key, Studio.EffectColor(effect.Mode, effect.Rgb, 0, 0, 0), false, null);
                         // Only targets painted in software need the animation; static ones are
                         // already final.

@@ -424,18 +424,13 @@ internal partial class Studio: Form
         // The first CPU time snapshot is taken here, so the first sample has a baseline to compare
         // against.
         GetSystemTimes(out idle, out kernel, out user);
+        Color accent = ReadAccent();
+        if (accent.ToArgb() != defaultAccent.ToArgb()) ApplyThemeColor(accent);
         timer.Interval = 750;
-        bool sampling = false;
         // The await hands control back to the message loop, so later ticks can fire while a sample
-        // is still running. The flag drops those ticks so samples never overlap.
-        timer.Tick += async (a, b) =>
-        {
-            if (sampling) return;
-            sampling = true;
-            try { await SampleAsync(); }
-            finally { sampling = false; }
-        };
-        Shown += async (a, b) => await StartAsync();
+        // is still running. The sampler's flag drops those ticks so samples never overlap.
+        timer.Tick += new Sampler { owner = this }.OnTick;
+        Shown += Studio_Load;
         FormClosing += (sender, e) =>
         {
             stopEffects = true;
@@ -458,7 +453,7 @@ internal partial class Studio: Form
     readonly List<object> auraDevices = new List<object>();
     readonly Dictionary<IntPtr, int> gpuIndices = new Dictionary<IntPtr, int>(); readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
     readonly Dictionary<string, List<CueLights.Device>> animationDevices = new Dictionary<string, List<CueLights.Device>>();
-    int speedStep = 2; readonly double[] tempos = { 0.35, 0.65, 1.0, 1.6, 2.4 }; Task<int> animation = Task.FromResult(0);
+    int speedStep = 2; readonly double[] tempos = { 0.35, 0.65, 1.0, 1.6, 2.4 }; Task animation = Task.FromResult(0);
     private System.Windows.Forms.Cursor placementOriginalCursor;
     private Panel efficiencyDisplay;
     private TextBox efficiencyEditor;
@@ -470,7 +465,7 @@ internal partial class Studio: Form
     readonly Dictionary<int, int> remembered = new Dictionary<int, int>(); readonly Label currentFan = new Label { AutoSize = true }; readonly CheckBox manualMode = new CheckBox { AutoSize=true, Text="Modo manual" };
     string pendingMode = ""; readonly Label coolingHint = new Label { AutoSize = true }; readonly Label monitorHint = new Label { AutoSize = true };
     readonly Dictionary<string, ComboBox> effectPickers = new Dictionary<string, ComboBox>(); readonly Dictionary<string, Button> colorPickers = new Dictionary<string, Button>();
-    readonly Dictionary<string, LightChoice> draft = new Dictionary<string, LightChoice>();
+    Dictionary<string, LightChoice> draft = new Dictionary<string, LightChoice>();
     readonly JavaScriptSerializer json = new JavaScriptSerializer();
     readonly SemaphoreSlim lightingGate = new SemaphoreSlim(1);
     readonly Label lightFeedback = new Label();

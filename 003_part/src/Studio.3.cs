@@ -116,7 +116,7 @@ internal partial class Studio : Form {
         if (targets.Values.Any(c => c.Mode == "Musical"))
             spectrum = new PlaybackSpectrum { Speed = speedStep };
         stopEffects = false;
-        animation = Animate(targets, status);
+        animation = RunEffects(targets, status);
     }
 
     static Color EffectColor(string mode, int rgb, double time, double level, int position) {
@@ -163,7 +163,7 @@ internal partial class Studio : Form {
     void BuildMonitor(FlowLayoutPanel page) {
         AddDateWidgets(page);
         cpuPlot = MonitorGroup(page, "CPU", "cpu", "cpuTemp", "cpuPeak", cpuSeries);
-        enableSensor = ActionButton(page, "Ativar sensores da placa e CPU", async () => await PollCpu(true));
+        enableSensor = ActionButton(page, "Ativar sensores da placa e CPU", async () => await Poll(true));
         page.Controls.Add(sensorDetail);
         gpuPlot = MonitorGroup(page, "GPU", "gpu", "temp", "gpuPeak", gpuSeries);
         Status(page, sample);
@@ -225,9 +225,7 @@ internal partial class Studio : Form {
                 if (key != null) name.Text = Convert.ToString(key.GetValue(id, ""));
             }
             row.Controls.Add(name);
-            ActionButton(row, "Salvar nome", () => {
-                using (RegistryKey key = Registry.CurrentUser.CreateSubKey(aliasPath)) key.SetValue(id, name.Text);
-            });
+            ActionButton(row, "Salvar nome", () => SaveAlias(id, name));
             StyleTree(row);
         }
         // The text is set only when it changes, to avoid needless repaints.

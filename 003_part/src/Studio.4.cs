@@ -14,21 +14,17 @@ using Microsoft.Win32;
 partial class Studio : Form {
     void BuildSpecs() {
         var page = Page("Especificações");
-        var detected = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, Tag = "specs" };
+        var detected = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, Tag = "specs", Name = "forgeDetected" };
         page.Controls.Add(detected);
         Note(page, "Componentes informados por você", "Digite o tipo e o modelo dos componentes que faltam, um por linha.");
-        var notes = new TextBox { Multiline = true, Width = 520, Height = 110, ScrollBars = ScrollBars.Vertical };
+        var notes = new TextBox { Multiline = true, Width = 520, Height = 110, ScrollBars = ScrollBars.Vertical, Name = "forgeNotes" };
         page.Controls.Add(notes);
         using (RegistryKey key = Registry.CurrentUser.OpenSubKey(settingsPath))
             if (key != null) notes.Text = (string)key.GetValue("Componentes", "");
-        var result = new Label();
-        ActionButton(page, "Salvar componentes", delegate {
-            Registry.CurrentUser.CreateSubKey(settingsPath).SetValue("Componentes", notes.Text);
-            result.Text = "Componentes salvos.";
-        });
+        var result = new Label { Name = "forgeResult" };
         Status(page, result);
-        // A pending entry is added each time the form is shown, to sit in the detected list.
-        Shown += delegate { detected.Controls.Add(Info("Pendente", "Consultando BIOS, firmware e drivers")); };
+        // A pending entry sits in the detected list until OpenForge's inventory replaces it.
+        Shown += delegate { detected.Controls.Add(Info("Pendente", "Consultando BIOS, firmware e drivers")); OpenForge(page, EventArgs.Empty); };
     }
 
     /// <summary>
@@ -102,23 +98,6 @@ partial class Studio : Form {
             effectPickers[id].SelectedIndex = known ? effectPickers[id].FindStringExact(choice.Mode) : 0;
             colorPickers[id].Text = known ? "#" + choice.Rgb.ToString("X6") : "Cor";
         } finally { loadingLights = false; }
-    }
-
-    async Task DiscoverLighting() {
-        var identity = await Task.Run(delegate {
-            try { return LightingIdentity.Read(); }
-            catch (Exception ex) { return ex.GetType().FullName + ": " + ex.Message; }
-        });
-        // Only an identity string with this prefix counts as a board. Exception text returned by
-        // the task is shown as the identity instead.
-        if (identity.StartsWith("AsrockPolychrome.Identity|")) LightingApplied(identity);
-        else lightFeedback.Text = "Nenhuma placa-mãe identificada.";
-        lightRows.Controls.Clear();
-        lightRows.Controls.Add(Info("Placa-mãe compatível", identity));
-        using (RegistryKey key = Registry.CurrentUser.OpenSubKey(settingsPath))
-            if (key != null) ReadDraft(key.GetValue("LuzesAtuais") as string);
-        foreach (var cell in new[] { new[] { "_mobo", "Placa-mãe" }, new[] { "_dram", "Memória" }, new[] { "_gpu", "GPU" }, new[] { "_kb", "Teclado K55" }, new[] { "_gaming_hs_v2_pro", "Headset VOID" } })
-            AddLightRow(cell[0], cell[1]);
     }
 
     void LightingEditor(Control page) {
@@ -231,6 +210,7 @@ partial class Studio : Form {
         // The caption is read after the picker returns. "Cor" means no colour was chosen, and in
         // that case shared keeps its previous value.
         swatch = ActionButton(tools, "Cor geral", delegate { ColorPicker("_all", shared); if (swatch.Text != "Cor") shared = ColorTranslator.FromHtml(swatch.Text); });
+        colorPickers["_all"] = swatch;
         ActionButton(tools, "Aplicar em todos", delegate {
             if (uniform.SelectedItem == null) return;
             // The first effect in effectNames always uses PulsarPink. Any other effect packs the
@@ -241,10 +221,11 @@ partial class Studio : Form {
             foreach (string id in effectPickers.Keys.ToList()) { draft[id] = new LightChoice { Mode = (string)uniform.SelectedItem, Rgb = value }; LoadRow(id); }
         });
         ActionButton(page, "Atualizar dispositivos", async delegate { await DiscoverLighting(); });
+        Status(page, rgbStatus);
         ActionButton(page, "Salvar alteração", async delegate {
-            // The fan loop is stopped and given 250 ms before the board is written, then restarted
-            // afterwards with its update counter reset.
-            fans.Stop();
+            // The sampling loop is stopped and given 250 ms before the board is written, then
+            // restarted afterwards.
+            timer.Stop();
             await Task.Delay(250);
             Registry.CurrentUser.CreateSubKey(settingsPath).SetValue("LuzesAtuais", LightRuntime.SerializeLegacy(draft), RegistryValueKind.String);
             // The same serialized draft is written under a second key as well as the settings
@@ -252,8 +233,7 @@ partial class Studio : Form {
             using (RegistryKey legacy = Registry.CurrentUser.CreateSubKey("Software\\Pulse1993")) legacy.SetValue("LuzesAtuais", LightRuntime.SerializeLegacy(draft), RegistryValueKind.String);
             bool board = await ApplyAndSaveBoard();
             lightFeedback.Text = "Iluminação salva." + (board ? "" : " Placa-mãe não respondeu.");
-            speedPanel.fanUpdated = 0;
-            fans.Start();
+            timer.Start();
         });
         Note(page, "Perfil de iluminação", "Digite um nome para salvar os ajustes. Selecione um perfil salvo para carregá-lo.");
         var names = new ComboBox { Width = 290, MaxLength = 80 };
@@ -287,16 +267,6 @@ partial class Studio : Form {
         catch (ArgumentException) { lightFeedback.Text = "Configuração de iluminação ilegível."; }
     }
 
-    async Task UseLighting(bool off) {
-        int operation = await Task.Run(delegate {
-            try { return PulseLighting.TryUseDevices(off); }
-            catch { return -1; }
-        });
-        // When turning lights off, the result code is not checked. Otherwise, only 0 reports that
-        // no device was available.
-        lightFeedback.Text = off ? "Luzes desligadas." : operation == 0 ? "Nenhum dispositivo de iluminação disponível." : "Iluminação aplicada.";
-    }
-
     static void Section(StringBuilder text, string title, string query, Func<ManagementObject, string> format) {
         text.AppendLine(title.ToUpperInvariant());
         try {
@@ -327,9 +297,9 @@ partial class Studio : Form {
     static string Inventory(bool detail = true) {
         var text = new System.Text.StringBuilder();
         bool steel = false;
-        Section(text, "Placa-mãe", "SELECT Manufacturer,Product FROM Win32_BaseBoard", row => !steel
-            ? row["Manufacturer"] + " " + row["Product"]
-            : "ASRock X570 Steel Legend · controladora ITE IT8689E + ITE 20132-EXZ");
+        Section(text, "Placa-mãe", "SELECT Manufacturer,Product FROM Win32_BaseBoard", row => { string board = DescribeBoard(row, out steel); return !steel
+            ? board
+            : "ASRock X570 Steel Legend · controladora ITE IT8689E + ITE 20132-EXZ"; });
         Section(text, "BIOS", "SELECT SMBIOSBIOSVersion FROM Win32_BIOS", row => Field(row, "SMBIOSBIOSVersion"));
         Section(text, "Processador", "SELECT Name,NumberOfCores,NumberOfLogicalProcessors FROM Win32_Processor", row =>
             Field(row, "Name") + " · " + Field(row, "NumberOfCores") + " núcleos / " + Field(row, "NumberOfLogicalProcessors") + " threads");
@@ -417,25 +387,15 @@ partial class Studio : Form {
             // overlapping search. The finally block re-enables it on success or failure.
             connect.Enabled = false;
             status.Text = "Buscando integrações...";
-            try {
-                var found = await ExternalLighting.DiscoverAsync(true);
-                models.Items.Clear();
-                models.Items.AddRange(found.ToArray());
-                // The discovered list is kept in Tag so the selected index maps straight back to
-                // its controller.
-                models.Tag = found;
-                models.SelectedIndex = models.Items.Count == 0 ? -1 : 0;
-                status.Text = found.Count == 0 ? "Nenhuma luz compatível encontrada." : found.Count + " controlador(es) encontrado(s).";
-            } catch (Exception error) { status.Text = error.Message; }
+            try { await ScanIntegrations(models, status); }
+            catch (Exception error) { status.Text = error.Message; }
             finally { connect.Enabled = true; }
         };
-        ActionButton(p, "Aplicar cor", delegate {
-            var found = models.Tag as System.Collections.Generic.List<ExternalController>;
+        ActionButton(p, "Aplicar cor", async delegate {
+            var light = models.SelectedItem as IntegratedLight;
             // Nothing happens until a search has filled the list and an item is selected.
-            if (found == null || models.SelectedIndex < 0) return;
-            Color chosen = ColorTranslator.FromHtml("#68DFB8");
-            int value = chosen.R << 16 | chosen.G << 8 | chosen.B;
-            try { status.Text = found[models.SelectedIndex].SetUniformColor(value) ? "Cor aplicada." : "Dispositivo não aceitou o comando."; }
+            if (light == null) return;
+            try { await light.Apply(ColorTranslator.FromHtml("#68DFB8")); status.Text = "Cor aplicada."; }
             catch (Exception error) { status.Text = error.Message; }
         });
         ActionButton(p, "Desconectar", delegate { EndExternal(); status.Text = "Integração desconectada."; });

@@ -8,6 +8,7 @@ using System.Net.Cache;
 using System.Threading.Tasks;
 using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 partial class Studio : Form {
@@ -63,7 +64,7 @@ partial class Studio : Form {
     announcedVersion=version;
     // When the window is hidden or minimised, a tray balloon is used instead of a modal prompt.
     if(!Visible || WindowState==FormWindowState.Minimized) tray.ShowBalloonTip(10000,"Pulse 1993 · Atualização","A versão " + version + " está disponível. Clique para baixar.",ToolTipIcon.Info);
-    else if(MessageBox.Show(this,"A versão "+version+" está disponível. Deseja baixar o pacote agora?","Atualização do Pulse 1993",MessageBoxButtons.YesNo,MessageBoxIcon.Asterisk)==DialogResult.Yes) await SaveUpdate();
+    else if(MessageBox.Show(this,"A versão "+version+" está disponível. Deseja baixar o pacote agora?","Atualização do Pulse 1993",MessageBoxButtons.YesNo,MessageBoxIcon.Asterisk)==DialogResult.Yes) await DownloadAvailableUpdate();
    }
   } catch(Exception) { if(!IsDisposed && manual) updateStatus.Text="Não foi possível verificar. Tente novamente."; }
   finally { checkingUpdate=false; }
@@ -71,7 +72,7 @@ partial class Studio : Form {
  private async void DownloadUpdate() {
   if(availableRelease==null) return;
   ShowFull();
-  await SaveUpdate();
+  await DownloadAvailableUpdate();
  }
  private void crit(object sender, FormClosingEventArgs e) {
   // Effects are stopped before fan control is handed back.
@@ -98,6 +99,47 @@ partial class Studio : Form {
  private sealed class SmoothPanel : Panel {
   public SmoothPanel() { DoubleBuffered=true; ResizeRedraw=true; }
  }
+ // The side navigation selects the pages, so the deck shows no tab headers of its own.
+ private sealed class PageDeck : TabControl {
+  public PageDeck() { Appearance=TabAppearance.FlatButtons; ItemSize=new Size(0,1); SizeMode=TabSizeMode.Fixed; }
+ }
+ private sealed class ScreenPage : TabPage {
+  public ScreenPage(string title) : base(title) { }
+ }
+ /// <summary>
+ /// Shows the clock and calendar widget cards side by side, scaled down to fit the panel width.
+ /// </summary>
+ private sealed class TimePanel : Panel {
+  bool clock, calendar;
+  public TimePanel() { DoubleBuffered=true; ResizeRedraw=true; Size=new Size(400,225); }
+  public void Configure(bool clock, bool calendar) { this.clock=clock; this.calendar=calendar; Visible=clock||calendar; Invalidate(); }
+  public void UpdateTime() { Invalidate(); }
+  protected override void OnPaint(PaintEventArgs e) {
+   base.OnPaint(e); Graphics g=e.Graphics; g.SmoothingMode=SmoothingMode.AntiAlias; DateTime now=DateTime.Now;
+   // The drawers paint the clock card at x 522 and the calendar at x 708; each is moved to the next
+   // free place from the left.
+   float scale=Math.Min(1f,Width/((clock?186f:0)+(calendar?212f:0)+1));
+   g.ScaleTransform(scale,scale);
+   if(clock) { g.TranslateTransform(-512,0); WidgetClock(g,now); g.TranslateTransform(512+186,0); }
+   if(calendar) { g.TranslateTransform(-698,0); WidgetCalendar(g,now); }
+  }
+ }
+ private enum WidgetType { CpuLoad, GpuLoad, GpuTemperature, CpuTemperature, Clock, Calendar, CpuPeak, GpuPeak }
+ private sealed class InstalledWidget { }
+ [StructLayout(LayoutKind.Sequential)] private struct Usage { public uint gpu, memory; }
+ [StructLayout(LayoutKind.Sequential)] private struct FanRpm { public uint version, fan, speed; }
+ private static class LightRuntime {
+  // Profiles and the current lights are stored in the JavaScriptSerializer form that ReadDraft reads.
+  public static string SerializeLegacy(Dictionary<string,LightChoice> draft) { return new JavaScriptSerializer().Serialize(draft); }
+  // Older profiles kept only fixed colours, so a packed colour becomes the static effect.
+  public static string ColorName(int rgb) { return "Estática"; }
+ }
+ private static class PulseLighting { public const int PulsarPink = 0xFF4FA3; }
+ private static class AppleJson {
+  // The HTTP status of a refused request, or 0 when there was no HTTP answer.
+  public static int ApiError(WebResponse response) { var http=response as HttpWebResponse; return http==null ? 0 : (int)http.StatusCode; }
+ }
+ const int ChromaConflict = 409;
  public sealed class LightChoice { public string Mode { get; set; } public int Rgb { get; set; } }
  public sealed class LegacyLights { public string Effect { get; set; } public Dictionary<string,int> Colors { get; set; } }
  private sealed class Wordmark : Panel {

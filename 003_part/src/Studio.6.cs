@@ -13,7 +13,7 @@ internal partial class Studio
 {
     private async Task DownloadAvailableUpdate()
     {
-        Release release = availableRelease;
+        PulseRelease release = availableRelease;
         // A null release, a download already in progress or a disposed form ends the call
         // silently; the downloadingUpdate flag keeps two downloads from sharing state.
         if (release == null || downloadingUpdate || IsDisposed)
@@ -56,15 +56,15 @@ internal partial class Studio
                     using (var algorithm = System.Security.Cryptography.SHA256.Create())
                     {
                         // BitConverter yields upper-case pairs joined by dashes, e.g. "0A-1B";
-                        // stripping dashes and lower-casing gives "0a1b", so release.Sha256 must
-                        // be in the same lower-case hex form or every comparison fails.
+                        // stripping dashes and lower-casing gives "0a1b". release.Hash may be
+                        // in either case, so the comparison ignores case.
                         hash = BitConverter.ToString(algorithm.ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
                     }
 
                     // The hash and the move run on a worker thread so hashing a large package does
                     // not freeze the form; any exception here surfaces at the await and is
                     // reported by the catch below.
-                    if (hash != release.Sha256)
+                    if (!string.Equals(hash, release.Hash, StringComparison.OrdinalIgnoreCase))
                     {
                         throw new InvalidDataException("A verificação de segurança do pacote falhou.");
                     }
@@ -116,7 +116,12 @@ internal partial class Studio
         }
     }
 
-    private static async Task<Dictionary<string, object>> AccountRequest(string action, object data)
+    private static bool IsPathAlreadyPresent(string path)
+    {
+        return File.Exists(path);
+    }
+
+    private static async Task<Dictionary<string, object>> IdentityRequest(string action, object data)
     {
         string keyFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Arquivos", "pulse-account-key.txt");
         // A missing or blank key file stops the request before any network call, and the message
@@ -413,7 +418,7 @@ internal partial class Studio
                     }
 
                     request["deleteAttribute"] = removed;
-                    await AccountRequest("update", request);
+                    await IdentityRequest("update", request);
                     owner.accountName = name;
                     owner.accountPhoto = link;
                     ShowAvatar(link);
@@ -421,18 +426,18 @@ internal partial class Studio
                 }
                 else if (mode == "Recuperar senha")
                 {
-                    await AccountRequest("sendOobCode", new { requestType = "PASSWORD_RESET", email = address });
+                    await IdentityRequest("sendOobCode", new { requestType = "PASSWORD_RESET", email = address });
                     modes.SelectedItem = "Entrar";
                     message.Text = "Se houver uma conta, você receberá um link para redefinir a senha.";
                 }
                 else
                 {
-                    Dictionary<string, object> signIn = await AccountRequest(mode == "Criar conta" ? "signUp" : "signInWithPassword",
+                    Dictionary<string, object> signIn = await IdentityRequest(mode == "Criar conta" ? "signUp" : "signInWithPassword",
                         new { email = address, password = password, returnSecureToken = true });
                     // Changing e-mail or password first signs in again with the current password,
                     // which both proves the password and yields a fresh token.
                     string token = (string)signIn["idToken"];
-                    Dictionary<string, object> lookup = await AccountRequest("lookup", new { idToken = token });
+                    Dictionary<string, object> lookup = await IdentityRequest("lookup", new { idToken = token });
                     ArrayList users = (ArrayList)lookup["users"];
                     Dictionary<string, object> user = (Dictionary<string, object>)users[0];
 
@@ -440,19 +445,19 @@ internal partial class Studio
                     // and the user is returned to the sign-in mode.
                     if (!user.ContainsKey("emailVerified") || !Convert.ToBoolean(user["emailVerified"]))
                     {
-                        await AccountRequest("sendOobCode", new { requestType = "VERIFY_EMAIL", idToken = token });
+                        await IdentityRequest("sendOobCode", new { requestType = "VERIFY_EMAIL", idToken = token });
                         modes.SelectedItem = "Entrar";
                         message.Text = "Confirme o e-mail pelo link enviado e entre novamente.";
                     }
                     else if (mode == "Trocar e-mail")
                     {
-                        await AccountRequest("sendOobCode", new { requestType = "VERIFY_AND_CHANGE_EMAIL", idToken = token, newEmail = next.Text.Trim() });
+                        await IdentityRequest("sendOobCode", new { requestType = "VERIFY_AND_CHANGE_EMAIL", idToken = token, newEmail = next.Text.Trim() });
                         modes.SelectedItem = "Perfil";
                         message.Text = "Confirme a alteração pelo link enviado ao novo endereço.";
                     }
                     else if (mode == "Alterar senha")
                     {
-                        await AccountRequest("update", new { idToken = token, password = next.Text, returnSecureToken = true });
+                        await IdentityRequest("update", new { idToken = token, password = next.Text, returnSecureToken = true });
                         // After a password change the stored session is dropped and the user must
                         // sign in with the new password.
                         owner.SetAccount(null, 0);
@@ -593,6 +598,11 @@ internal partial class Studio
             public bool Matches(WidgetPlacement w)
             {
                 return w.Type == Type;
+            }
+
+            public void Choose(object sender, EventArgs e)
+            {
+                new ap.aq { mv = new ap { mr = Menu.owner }, type = Type }.AddWidget(sender, e);
             }
         }
     }

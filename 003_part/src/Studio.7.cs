@@ -12,8 +12,13 @@ internal partial class Studio : Form
 {
     private sealed partial class ap
     {
+        public Studio mr;
+
         internal sealed partial class aq
         {
+            public ap mv;
+            public WidgetType type;
+
             public void AddWidget(object sender, System.EventArgs e)
             {
                 // The new widget starts at the default location of its original card, is selected,

@@ -31,7 +31,7 @@ internal partial class Studio : Form
 			try
 			{
 				owner.RefreshReadings();
-				await owner.PollCpu(false);
+				await owner.Poll(false);
 				await owner.UpdateBoardRpm();
 				owner.RefreshCompact();
 			}
@@ -247,6 +247,8 @@ internal partial class Studio : Form
 					lights.SelectedIndex = 0;
 				}
 				rgbStatus.Text = found.Count + " dispositivo(s) LampArray detectado(s).";
+				// Each LampArray device also gets its own row in the lighting editor.
+				await ReadDevices();
 			}
 			catch (Exception ex)
 			{

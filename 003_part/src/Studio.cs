@@ -68,18 +68,7 @@ internal partial class Studio : Form
                 "Chromamousepad", "Chromakeypad", "Chromaaurora"};
     string chromaUri;
     object aura;
-    readonly List<object> auraDevices = new List<object>();
     System.Windows.Forms.Timer heartbeat;
-    PageDeck tabs;
-    Label rgbStatus, fanStatus, sample;
-    ComboBox lights, fans;
-    List<DeviceInformation> catalog;
-    Dictionary<string, LampArray> opened;
-    List<IntPtr> cards;
-    List<Tuple<IntPtr, uint>> channels;
-    HashSet<int> manual;
-    TrackBar speed;
-    readonly Dictionary<IntPtr, int> gpuIndices = new Dictionary<IntPtr, int>();
 
     [DllImport("user32.dll")]
     static extern bool PrintWindow(IntPtr window, IntPtr dc, uint flags);
@@ -102,65 +91,28 @@ internal partial class Studio : Form
     [DllImport("nvml.dll")] static extern int nvmlDeviceGetFanSpeedRPM(IntPtr gpu, ref FanRpm reading);
     [DllImport("nvml.dll")] static extern int nvmlDeviceGetFanSpeed_v2(IntPtr gpu, uint channel, out uint value);
 
-    [DllImport("dwmapi.dll")]
-    static extern int DwmSetWindowAttribute(IntPtr window, int attribute, ref int value, int size);
-
-    [DllImport("uxtheme.dll", CharSet = CharSet.Unicode)]
-    static extern int SetWindowTheme(IntPtr window, string theme, string part);
-
     bool nv;
-    System.Windows.Forms.Timer timer;
     ulong idle, kernel, user;
     bool searching;
-    static readonly string[] effectNames = {"Estático","Respiração","Onda","Reativo","Arco-íris"};
-    readonly Dictionary<string, List<CueLights.Device>> animationDevices = new Dictionary<string, List<CueLights.Device>>();
+    static readonly string[] effectNames = {"Estática","Respiração","Rainbow","Aurora","Pôr do sol","Maré","Estrobo","Gota","Musical"};
     DateTime checkCue = DateTime.UtcNow;
     bool cueRunning;
     PlaybackSpectrum spectrum;
-    int speedStep = 2;
-    readonly double[] tempos = {0.6,1,1.5,2,3};
     bool stopEffects;
-    Task animation;
     StrixLighting effectGpu;
     double? cpuLoad, gpuLoad, gpuTemp;
     double? cpuPeak, gpuPeak;
-    readonly Stopwatch chartClock = Stopwatch.StartNew();
     bool polling;
     Panel cpuPlot;
     Panel gpuPlot;
     Button enableSensor;
-    readonly Label sensorDetail;
-    readonly Queue<Tuple<double, double?, double?>> cpuSeries = new Queue<Tuple<double, double?, double?>>();
-    readonly Queue<Tuple<double, double?, double?>> gpuSeries = new Queue<Tuple<double, double?, double?>>();
     static readonly Color heat = Color.FromArgb(255, 96, 96);
-    readonly FlowLayoutPanel channelList;
-    readonly ListBox channelSelector;
-    readonly List<string> controlIds = new List<string>();
-    readonly Dictionary<string, Label> channelReadings = new Dictionary<string, Label>();
-    readonly List<IntPtr> fanGpus = new List<IntPtr>();
-    readonly Dictionary<string, Label> fanReadouts = new Dictionary<string, Label>();
-    readonly Dictionary<string, string> liveReadings = new Dictionary<string, string>();
-    readonly Dictionary<int, int> remembered = new Dictionary<int, int>();
-    readonly Label currentFan;
-    readonly CheckBox manualMode;
-    string pendingMode;
-    readonly Label coolingHint, monitorHint;
-    readonly Dictionary<string, ComboBox> effectPickers = new Dictionary<string, ComboBox>();
-    readonly Dictionary<string, Button> colorPickers = new Dictionary<string, Button>();
-    Dictionary<string, LightChoice> draft;
-    readonly JavaScriptSerializer json = new JavaScriptSerializer();
     FlowLayoutPanel lightRows;
     bool loadingLights;
-    readonly SemaphoreSlim lightingGate = new SemaphoreSlim(1, 1);
-    readonly Label lightFeedback;
-    readonly CueLights cue;
     static readonly Color surface = Color.White, rail = Color.FromArgb(242, 246, 248),
         ink = Color.FromArgb(20, 25, 27);
     static readonly PrivateFontCollection brandFonts = new PrivateFontCollection();
     static readonly FontFamily brandFamily = LoadBrandFont();
-    readonly Dictionary<string, Label> metrics = new Dictionary<string, Label>();
-    readonly HardwareSession hardware;
-    readonly Label rpmLabel;
     bool rpmBusy, rpmEnabled;
     const string updateOrigin = "https://studio-updates.example/";
 
@@ -173,7 +125,7 @@ internal partial class Studio : Form
         var row = new FlowLayoutPanel { AutoSize = true };
         page.Controls.Add(row);
         ActionButton(row, "Verificar agora", async () => await CheckUpdates(true));
-        downloadUpdate = ActionButton(row, "Baixar atualização", async () => await SaveUpdate());
+        downloadUpdate = ActionButton(row, "Baixar atualização", async () => await DownloadAvailableUpdate());
         downloadUpdate.Visible = false;
         updateStatus = new Label();
         Status(page, updateStatus);
@@ -192,140 +144,6 @@ internal partial class Studio : Form
                 await CheckUpdates(true);
         };
         FormClosed += delegate { timer.Dispose(); };
-    }
-
-    async Task CheckUpdates(bool manual)
-    {
-        // Re-entry guard: the startup check, the six-hour timer and the button can overlap, and
-        // only one request may update the status at a time. The finally block always clears the
-        // flag, even when the request fails.
-        if (checkingUpdate) return;
-        checkingUpdate = true;
-        // The download button stays hidden until this check confirms a newer release, so it never
-        // points at a release from an earlier check.
-        downloadUpdate.Visible = false;
-        if (manual) updateStatus.Text = "Procurando novidades...";
-        try
-        {
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(updateOrigin + "version.json");
-            request.UserAgent = "Pulse " + edition;
-            request.CachePolicy = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
-            using (WebResponse response = await request.GetResponseAsync())
-            using (Stream input = response.GetResponseStream())
-            using (StreamReader reader = new StreamReader(input))
-            {
-                var release = new JavaScriptSerializer().Deserialize<PulseRelease>(await reader.ReadToEndAsync());
-                // The release's Latest string is parsed once here, and IsNewer compares it as a
-                // Version. This is why "0.15.10" counts as newer than "0.15.2", which a plain
-                // string comparison would get wrong. An unparsable string throws and ends up in
-                // the catch below.
-                release.Version = new Version(release.Latest);
-                if (!IsNewer(release))
-                {
-                    updateStatus.Text = "Versão instalada: " + edition;
-                    return;
-                }
-                availableRelease = release;
-                string message = "Nova prévia Pulse v" + release.Version;
-                if (release.Version.Revision > 0) message += "." + release.Version.Revision;
-                message += " disponível.";
-                // The balloon and the status change appear once per version. Later periodic checks
-                // that find the same release stay silent, so the user is not notified every six
-                // hours.
-                if (release.Version.ToString() != announcedVersion)
-                {
-                    updateStatus.Text = message;
-                    tray.ShowBalloonTip(10000, "Pulse 1993", message, ToolTipIcon.Info);
-                    announcedVersion = release.Version.ToString();
-                }
-                // This looks for installers of this version already saved beside the download
-                // path, using the pattern PulseSetup-<version>-*.exe.
-                string[] files = Directory.GetFiles(new FileInfo(release.Download).DirectoryName, "PulseSetup-" + release.Version + "-*.exe");
-                // The sort is descending by name (right compared to left), so the first match
-                // below is the last name in ordinal order.
-                Array.Sort(files, delegate(string left, string right)
-                {
-                    return String.Compare(right, left, StringComparison.OrdinalIgnoreCase);
-                });
-                string old = files.FirstOrDefault(delegate(string item)
-                {
-                    // A file whose name does not parse as a version is skipped instead of aborting
-                    // the whole check.
-                    try { return IsNewer(PulseRelease.ForDownload(item)); }
-                    catch (FormatException) { return false; }
-                });
-                downloadUpdate.Visible = true;
-                updateStatus.Text = message + (old == null ? "" : " Baixado em " + old.Substring(old.LastIndexOf('\\') + 1) + ".");
-            }
-        }
-        catch (Exception ex)
-        {
-            // Automatic checks fail silently. Only a check the user asked for reports the failure
-            // in the UI.
-            if (manual) updateStatus.Text = "Não foi possível verificar as atualizações.";
-            Debug.WriteLine("Update check failed: " + ex.Message);
-        }
-        finally { checkingUpdate = false; }
-    }
-
-    async Task SaveUpdate()
-    {
-        // This ignores clicks while a download is running, or before any newer release has been
-        // found.
-        if (downloadingUpdate || availableRelease == null) return;
-        var dialog = new SaveFileDialog
-        {
-            FileName = Path.GetFileName(availableRelease.Download),
-            InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
-            Filter = "Atualização do Pulse|PulseSetup-*.exe"
-        };
-        if (dialog.ShowDialog(this) != DialogResult.OK) return;
-        downloadingUpdate = true;
-        downloadUpdate.Enabled = false;
-        updateStatus.Text = "Baixando atualização...";
-        // The target file is created with FileShare.None before the request starts, so another
-        // process cannot open it while it is being written.
-        var output = new FileStream(dialog.FileName, FileMode.Create, FileAccess.Write, FileShare.None);
-        var destination = new Uri(updateOrigin);
-        try
-        {
-            // The download path from version.json is resolved against the update origin. A
-            // relative path stays on that host, while an absolute URI replaces it.
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(new Uri(destination, availableRelease.Download));
-            request.CachePolicy = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
-            var validator = new HttpsTrustValidator(destination);
-            RemoteCertificateValidationCallback defaultValidator = ServicePointManager.ServerCertificateValidationCallback;
-            if (defaultValidator != null)
-            {
-                request.ServerCertificateValidationCallback = delegate(object sender,
-                    X509Certificate certificate, X509Chain chain, SslPolicyErrors errors)
-                {
-                    return validator.Approves(certificate, chain, errors) &&
-                        defaultValidator(sender, certificate, chain, errors);
-                };
-            }
-            using (WebResponse response = await request.GetResponseAsync())
-            using (Stream input = response.GetResponseStream())
-            await input.CopyToAsync(output);
-            updateStatus.Text = "Atualização baixada. Abra o instalador quando quiser.";
-        }
-        catch (Exception ex)
-        {
-            // The stream must be closed before File.Delete can remove a partial file. The second
-            // Dispose in finally does nothing because FileStream.Dispose is idempotent.
-            output.Dispose();
-            File.Delete(dialog.FileName);
-            updateStatus.Text = "Não foi possível baixar a atualização.";
-            Debug.WriteLine("Update download failed: " + ex.Message);
-        }
-        finally
-        {
-            output.Dispose();
-            downloadingUpdate = false;
-            // The download button is always enabled again, whether the download succeeded or
-            // failed, so the user can retry.
-            downloadUpdate.Enabled = true;
-        }
     }
 
     /// <summary>
@@ -445,6 +263,8 @@ internal partial class Studio : Form
                 FlatStyle = FlatStyle.Flat, DropDownStyle = ComboBoxStyle.DropDownList };
             flow.Controls.Add(modes);
             ThemeNative(modes);
+            modes.Items.AddRange(new object[] { "Entrar", "Criar conta", "Sair", "Redefinir senha", "Perfil" });
+            modes.SelectedIndex = 0;
             Func<string, Label> label = text =>
             {
                 var created = new Label { Text = text, Padding = new Padding(0, 6, 0, 2) };
