@@ -49,6 +49,7 @@ public class WorkerTests
         }
         Assert.Contains("7 firmware -", Read("nct6796d.txt"));
         Assert.Contains("fan 0 mode auto", Read("nvml.txt"));
+        Reset();
     }
 
     [Theory]
