@@ -62,8 +62,8 @@ partial class Studio : Form
             // Only a real apply is persisted, so turning lights off keeps the saved choice for
             // next time.
             if (!off) using (var saved = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(settingsPath)) saved.SetValue("LuzesAtuais", draftJson);
-            if (!IsDisposed && animated.Count > 0) StartAnimation(animated, lightFeedback);
             lightFeedback.Text = errors.Count > 0 ? string.Join(Environment.NewLine, errors) : (off ? "Luzes apagadas." : "Iluminação salva e aplicada.");
+            if (!IsDisposed && animated.Count > 0) StartAnimation(animated, lightFeedback);
         } catch (Exception ex) { lightFeedback.Text = ex.Message; }
         finally { lightingGate.Release(); }
     }

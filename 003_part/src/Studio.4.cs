@@ -134,6 +134,7 @@ partial class Studio : Form {
             elapsed.Restart();
             // While the meter is hidden, heights are frozen and nothing repaints. The stopwatch
             // still restarts, so dt stays small when it becomes visible again.
+            meter.Visible = spectrum != null;
             if (AudioLevel.TryGetBoardLevel(out double[] sample) && meter.Visible) {
                 for (int barIndex = 0; barIndex < 8; barIndex++) {
                     double target = Math.Max(0.02, Math.Min(1, sample[barIndex]));
