@@ -30,7 +30,7 @@ internal partial class Studio : Form
         channel.SelectedIndexChanged += delegate { PickMode(""); refresh(); };
         duty.Scroll += delegate { value.Text = duty.Value + " %"; };
         manualMode.CheckedChanged += delegate { toggle(); PickMode(manualMode.Checked ? "" : "Automático"); refresh(); };
-        apply.Click += delegate { if (pendingMode == "Silencioso" || pendingMode == "Desempenho total") ApplyGroup(false); else if (!manualMode.Checked) ApplyGroup(true); else { ApplyFan(channel.SelectedIndex, duty.Value, false); PickMode(""); coolingHint.Text = "Velocidade aplicada."; } refresh(); };
+        apply.Click += Safe(delegate { if (pendingMode == "Silencioso" || pendingMode == "Desempenho total") ApplyGroup(false); else if (!manualMode.Checked) ApplyGroup(true); else { ApplyFan(channel.SelectedIndex, duty.Value, false); PickMode(""); coolingHint.Text = "Velocidade aplicada."; } refresh(); });
         }
     void PlotReadings(FlowLayoutPanel row, SmoothPanel plot, Queue<Tuple<double, double?, double?>> data)
         {
