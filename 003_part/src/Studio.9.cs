@@ -108,13 +108,14 @@ internal partial class Studio : Form
 		bool chromaReady = false;
 		try
 		{
-			// Any WebException here means the local Chroma service is not answering, and Chroma is
-			// skipped without adding a note.
+			// Any WebException here means the local Chroma service is not answering: Chroma is
+			// skipped and the note says why.
 			await LocalJson(endpoint, "GET", null);
 			chromaReady = true;
 		}
-		catch (WebException)
+		catch (WebException ex)
 		{
+			notes.Add("Razer Chroma · " + ex.Message);
 		}
 		if (chromaReady)
 		{
