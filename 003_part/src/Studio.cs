@@ -267,7 +267,7 @@ internal partial class Studio : Form
             modes.SelectedIndex = 0;
             Func<string, Label> label = text =>
             {
-                var created = new Label { Text = text, Padding = new Padding(0, 6, 0, 2) };
+                var created = new Label { Text = text, AutoSize = true, MaximumSize = new Size(345, 0), Padding = new Padding(0, 6, 0, 2) };
                 flow.Controls.Add(created);
                 return created;
             };
@@ -381,8 +381,6 @@ internal partial class Studio : Form
                     if (accountToken != null) payload.Add("token", accountToken);
                     var result = await AccountRequest(action, payload);
                     string error = (result.ContainsKey("error") ? result["error"] : null) as string;
-                    message.ForeColor = error == null ? Color.FromArgb(22, 103, 68) : Color.FromArgb(160, 45, 45);
-                    message.Text = error ?? ((result.ContainsKey("notice") ? result["notice"] : null) as string ?? "Conectado.");
                     // A reply without "user" signs the session out, which also clears the token. A
                     // reply without "expiresIn" gives a session that expires at once.
                     SetAccount(result.ContainsKey("user") ? result["user"] as string : null,
@@ -398,7 +396,12 @@ internal partial class Studio : Form
                         if (action != "profile") modes.SelectedIndex = modes.Items.Count - 2;
                     }
                     if (error == null) pass.Text = next.Text = "";
-                } catch { message.ForeColor = Color.FromArgb(160, 45, 45); message.Text = "Não foi possível conectar. Tente novamente."; } finally { busy = false; options(); }
+                    // The view is rebuilt before the reply's text is shown, since options() clears
+                    // the message.
+                    options();
+                    message.ForeColor = error == null ? Color.FromArgb(22, 103, 68) : Color.FromArgb(160, 45, 45);
+                    message.Text = error ?? ((result.ContainsKey("notice") ? result["notice"] : null) as string ?? "Conectado.");
+                } catch { message.ForeColor = Color.FromArgb(160, 45, 45); message.Text = "Não foi possível conectar. Tente novamente."; } finally { busy = false; }
             };
             ThemeFrame(form);
             form.ShowDialog(this);
