@@ -392,8 +392,8 @@ internal partial class Studio : Form
                         accountPro = result.ContainsKey("pro") && Convert.ToBoolean(result["pro"]);
                         showAvatar(result.ContainsKey("photoData") ? result["photoData"] as string : null);
                         // After a successful login or signup, the dialog switches to the
-                        // second-to-last mode.
-                        if (action != "profile") modes.SelectedIndex = modes.Items.Count - 2;
+                        // last mode, the profile.
+                        if (action != "profile") modes.SelectedIndex = modes.Items.Count - 1;
                     }
                     if (error == null) pass.Text = next.Text = "";
                     // The view is rebuilt before the reply's text is shown, since options() clears
