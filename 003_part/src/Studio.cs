@@ -344,7 +344,6 @@ internal partial class Studio : Form
                     + (DateTime.UtcNow < accountExpiry ? "" : " - sessão expirada") : "";
                 avatar.Visible = loggedIn && accountEmail != null;
                 profileName.Text = accountName ?? ""; photo.Text = accountPhoto ?? "";
-                showAvatar(loggedIn ? accountPhoto : null);
                 planLabel.Text = loggedIn ? (accountPro ? "Plano Pro ativo · simulação"
                     : "Plano Free · faça upgrade para recursos Pro futuros") : "";
                 submit.Text = signup ? "Criar conta" : reset ? "Redefinir" : loggedIn ? "Salvar perfil" : "Entrar";
