@@ -36,6 +36,12 @@ Session port, ended session (uninit, DELETE, or heartbeat timeout): every call a
   404 {"result": 1168, "error": "session ended"}; the port stays open so later calls are recorded.
 Malformed JSON: 400 {"result": 87}.  Colours are Chroma's BGR integer: R | G << 8 | B << 16.
 
+Admin route (not part of the real service; for tests), main port:
+  POST /__admin  {"sessionUri"?: TEMPLATE or null (back to the start value), "down"?: true|false}
+                 sets the template of later sessions' "uri"; while "down", every other call on the
+                 main port answers 503 {"result": 1168, "error": "service unavailable"}, as a stopped
+                 Synapse leaves the program without an answer. Replies with the current options.
+
 State, under $GALVATIA_STUBS (default /tmp/galvatia-stubs), started afresh by each start and
 rewritten after every change:
   chroma.json           {"sessions": [...], "groups": {"<group>": {"effect", "color" (as sent),
@@ -168,6 +174,14 @@ class Handler(BaseHTTPRequestHandler):
 
     # main port
     def main(self, path, body, valid):
+        if path == "/__admin" and self.command == "POST" and isinstance(body, dict):
+            if "sessionUri" in body:
+                options.session_uri = body["sessionUri"] or state["service"]["sessionUri"]
+            if "down" in body:
+                options.down = bool(body["down"])
+            return 200, {"sessionUri": options.session_uri, "down": options.down}
+        if options.down:
+            return 503, {"result": NOT_FOUND, "error": "service unavailable"}
         if path.lower() != "/razer/chromasdk":
             return 404, {"result": NOT_FOUND, "error": "not found"}
         if self.command == "GET":
@@ -294,6 +308,7 @@ def main():
                         default=float(os.environ.get("CHROMA_HEARTBEAT_TIMEOUT", "15")))
     parser.add_argument("--session-uri", default=os.environ.get("CHROMA_SESSION_URI", "http://localhost:{port}/chromasdk"))
     options = parser.parse_args()
+    options.down = False
     stub_dir = os.environ.get("GALVATIA_STUBS") or "/tmp/galvatia-stubs"
     os.makedirs(stub_dir, exist_ok=True)
     open(os.path.join(stub_dir, "chroma-requests.log"), "w").close()
