@@ -96,5 +96,22 @@ static class StudioHost
 
     public static Button Button(Control root, string text) { return Find<Button>(root, b => b.Text == text); }
 
+    /// <summary>
+    /// Answers the next visible form that matches (a modal dialog or a message box) from a timer, so
+    /// the code under test can wait in its own modal loop meanwhile.
+    /// </summary>
+    public static void Answer(Func<Form, bool> match, Action<Form> act)
+    {
+        var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += delegate
+        {
+            Form open = Application.OpenForms.Cast<Form>().ToArray().FirstOrDefault(f => f.Visible && match(f));
+            if (open == null) return;
+            timer.Dispose();
+            act(open);
+        };
+        timer.Start();
+    }
+
     public static Control Page(Form studio, string title) { return Get<TabControl>(studio, "tabs").TabPages.Cast<TabPage>().First(p => p.Text == title); }
 }
