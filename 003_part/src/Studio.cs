@@ -267,7 +267,7 @@ internal partial class Studio : Form
             modes.SelectedIndex = 0;
             Func<string, Label> label = text =>
             {
-                var created = new Label { Text = text, Padding = new Padding(0, 6, 0, 2) };
+                var created = new Label { Text = text, AutoSize = true, MaximumSize = new Size(345, 0), Padding = new Padding(0, 6, 0, 2) };
                 flow.Controls.Add(created);
                 return created;
             };
@@ -344,7 +344,6 @@ internal partial class Studio : Form
                     + (DateTime.UtcNow < accountExpiry ? "" : " - sessão expirada") : "";
                 avatar.Visible = loggedIn && accountEmail != null;
                 profileName.Text = accountName ?? ""; photo.Text = accountPhoto ?? "";
-                showAvatar(loggedIn ? accountPhoto : null);
                 planLabel.Text = loggedIn ? (accountPro ? "Plano Pro ativo · simulação"
                     : "Plano Free · faça upgrade para recursos Pro futuros") : "";
                 submit.Text = signup ? "Criar conta" : reset ? "Redefinir" : loggedIn ? "Salvar perfil" : "Entrar";
@@ -381,8 +380,6 @@ internal partial class Studio : Form
                     if (accountToken != null) payload.Add("token", accountToken);
                     var result = await AccountRequest(action, payload);
                     string error = (result.ContainsKey("error") ? result["error"] : null) as string;
-                    message.ForeColor = error == null ? Color.FromArgb(22, 103, 68) : Color.FromArgb(160, 45, 45);
-                    message.Text = error ?? ((result.ContainsKey("notice") ? result["notice"] : null) as string ?? "Conectado.");
                     // A reply without "user" signs the session out, which also clears the token. A
                     // reply without "expiresIn" gives a session that expires at once.
                     SetAccount(result.ContainsKey("user") ? result["user"] as string : null,
@@ -394,11 +391,16 @@ internal partial class Studio : Form
                         accountPro = result.ContainsKey("pro") && Convert.ToBoolean(result["pro"]);
                         showAvatar(result.ContainsKey("photoData") ? result["photoData"] as string : null);
                         // After a successful login or signup, the dialog switches to the
-                        // second-to-last mode.
-                        if (action != "profile") modes.SelectedIndex = modes.Items.Count - 2;
+                        // last mode, the profile.
+                        if (action != "profile") modes.SelectedIndex = modes.Items.Count - 1;
                     }
                     if (error == null) pass.Text = next.Text = "";
-                } catch { message.ForeColor = Color.FromArgb(160, 45, 45); message.Text = "Não foi possível conectar. Tente novamente."; } finally { busy = false; options(); }
+                    // The view is rebuilt before the reply's text is shown, since options() clears
+                    // the message.
+                    options();
+                    message.ForeColor = error == null ? Color.FromArgb(22, 103, 68) : Color.FromArgb(160, 45, 45);
+                    message.Text = error ?? ((result.ContainsKey("notice") ? result["notice"] : null) as string ?? "Conectado.");
+                } catch { message.ForeColor = Color.FromArgb(160, 45, 45); message.Text = "Não foi possível conectar. Tente novamente."; } finally { busy = false; }
             };
             ThemeFrame(form);
             form.ShowDialog(this);
