@@ -47,9 +47,10 @@ internal partial class Studio : Form
     bool showClock, showCalendar, widgetMin, onlyWidgets, switchingView;
     SmoothPanel widgetBoard;
     static readonly CultureInfo widgetCulture = CultureInfo.GetCultureInfo("pt-BR");
-    static readonly string[] widgetNames = { "CPU", "GPU", "Hora" };
-    static readonly Rectangle[] originalCards = { new Rectangle(0, 10, 160, 210),
-        new Rectangle(172, 10, 160, 210), new Rectangle(384, 10, 138, 210) };
+    static readonly string[] widgetNames = { "Uso da CPU", "Uso da GPU", "Temperatura GPU", "Temperatura CPU", "Relógio", "Calendário", "Pico da CPU", "Pico da GPU" };
+    static readonly Rectangle[] originalCards = { new Rectangle(10, 10, 160, 210),
+        new Rectangle(352, 10, 160, 210), new Rectangle(180, 10, 162, 96), new Rectangle(180, 115, 162, 105),
+        new Rectangle(522, 10, 176, 210), new Rectangle(708, 10, 202, 210), new Rectangle(10, 124, 160, 96), new Rectangle(352, 124, 160, 96) };
     readonly List<WidgetPlacement> placements = new List<WidgetPlacement>();
     WidgetPlacement selectedWidget;
     bool movingWidget;
