@@ -496,7 +496,7 @@ partial class Studio : Form {
         Action select = delegate {
             foreach (var pair in buttons) {
                 bool selected = pair.Key == tabs.SelectedTab;
-                ((GlassButton)pair.Value).Selected = selected;
+                ((GlassButton)pair.Value).Selected = selected; pair.Value.Invalidate();
                 if (selected) heading.Text = pair.Key.Text;
             }
         };
