@@ -328,7 +328,7 @@ internal partial class Studio : Form {
     private void ToTray() {
         if (exiting) return;
         if (compact != null) compact.Hide();
-        Hide(); ShowInTaskbar = false;
+        ShowInTaskbar = false; Hide();
     }
     private void ShowCompact() { ShowCompact(false); }
     private void ShowCompact(bool datesOnly) {
