@@ -429,7 +429,7 @@ internal partial class Studio : Form
         var calendar = new CheckBox { Text = "Calendário", AutoSize = true, Checked = showCalendar, ForeColor = ForeColor };
         choices.Controls.Add(clock);
         choices.Controls.Add(calendar);
-        Action update = delegate { mainDates.Configure(showClock, showCalendar); if (miniDates != null) miniDates.Configure(showClock, showCalendar); };
+        Action update = delegate { SaveView("WidgetHora", showClock); SaveView("WidgetCalendario", showCalendar); mainDates.Configure(showClock, showCalendar); if (miniDates != null) miniDates.Configure(showClock, showCalendar); };
         clock.CheckedChanged += delegate { showClock = clock.Checked; update(); };
         calendar.CheckedChanged += delegate { showCalendar = calendar.Checked; update(); };
         add.Click += delegate { choices.Visible = !choices.Visible; };
