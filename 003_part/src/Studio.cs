@@ -47,9 +47,10 @@ internal partial class Studio : Form
     bool showClock, showCalendar, widgetMin, onlyWidgets, switchingView;
     SmoothPanel widgetBoard;
     static readonly CultureInfo widgetCulture = CultureInfo.GetCultureInfo("pt-BR");
-    static readonly string[] widgetNames = { "CPU", "GPU", "Hora" };
-    static readonly Rectangle[] originalCards = { new Rectangle(0, 10, 160, 210),
-        new Rectangle(172, 10, 160, 210), new Rectangle(384, 10, 138, 210) };
+    static readonly string[] widgetNames = { "Uso da CPU", "Uso da GPU", "Temperatura GPU", "Temperatura CPU", "Relógio", "Calendário", "Pico da CPU", "Pico da GPU" };
+    static readonly Rectangle[] originalCards = { new Rectangle(10, 10, 160, 210),
+        new Rectangle(352, 10, 160, 210), new Rectangle(180, 10, 162, 96), new Rectangle(180, 115, 162, 105),
+        new Rectangle(522, 10, 176, 210), new Rectangle(708, 10, 202, 210), new Rectangle(10, 124, 160, 96), new Rectangle(352, 124, 160, 96) };
     readonly List<WidgetPlacement> placements = new List<WidgetPlacement>();
     WidgetPlacement selectedWidget;
     bool movingWidget;
@@ -430,7 +431,7 @@ internal partial class Studio : Form
         var calendar = new CheckBox { Text = "Calendário", AutoSize = true, Checked = showCalendar, ForeColor = ForeColor };
         choices.Controls.Add(clock);
         choices.Controls.Add(calendar);
-        Action update = delegate { mainDates.Configure(showClock, showCalendar); if (miniDates != null) miniDates.Configure(showClock, showCalendar); };
+        Action update = delegate { SaveView("WidgetHora", showClock); SaveView("WidgetCalendario", showCalendar); mainDates.Configure(showClock, showCalendar); if (miniDates != null) miniDates.Configure(showClock, showCalendar); };
         clock.CheckedChanged += delegate { showClock = clock.Checked; update(); };
         calendar.CheckedChanged += delegate { showCalendar = calendar.Checked; update(); };
         add.Click += delegate { choices.Visible = !choices.Visible; };
