@@ -75,6 +75,8 @@ import zlib
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, urlsplit
 
+from request_body import read_request_body
+
 OWN_HOSTS = ("studio-updates.example", "updates.example", "localhost", "127.0.0.1")
 VERSION_RE = re.compile(r"^(0|[1-9][0-9]*)\.(0|[1-9][0-9]*)\.(0|[1-9][0-9]*)$")
 EMAIL_RE = re.compile(r"^[^@\s]+@[^@\s]+\.[^@\s]+$")
@@ -370,22 +372,6 @@ def masked(body):
     if not isinstance(body, dict):
         return body
     return {k: ("<%d characters>" % len(v) if k in ("pass", "password") and isinstance(v, str) else v) for k, v in body.items()}
-
-
-def read_request_body(handler):
-    # Content-Length or chunked transfer encoding, as HTTP/1.1 clients may send either.
-    if "chunked" in (handler.headers.get("Transfer-Encoding") or "").lower():
-        raw = b""
-        while True:
-            size = int(handler.rfile.readline().split(b";")[0].strip() or b"0", 16)
-            if size == 0:
-                while handler.rfile.readline().strip():
-                    pass
-                return raw
-            raw += handler.rfile.read(size)
-            handler.rfile.readline()
-    length = int(handler.headers.get("Content-Length") or 0)
-    return handler.rfile.read(length) if length > 0 else b""
 
 
 class Handler(BaseHTTPRequestHandler):
