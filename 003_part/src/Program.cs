@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Globalization;
 using System.Management;
-using System.Runtime.InteropServices.WindowsRuntime;
 using System.Text;
 using System.Collections.Generic;
 using System.Drawing;
@@ -15,7 +14,6 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Microsoft.Win32.SafeHandles;
-using Windows.Storage.Streams;
 using Timer = System.Windows.Forms.Timer;
 
 internal partial class Studio : Form {

@@ -11,7 +11,6 @@ using System.Net;
 using System.Net.Cache;
 using System.Net.Security;
 using System.Runtime.InteropServices;
-using System.Runtime.InteropServices.WindowsRuntime;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
