@@ -2,7 +2,7 @@
 # Stand-in for the Windows host the programs expect: runs a command with the stand-ins of stubs/ in
 # place. Usage: stubs/host.sh COMMAND [ARGS...]
 # - $GALVATIA_STUBS (default /tmp/galvatia-stubs) keeps the devices' state; the machine registry
-#   (stubs/registry) is copied there once and named by MONO_REGISTRY_PATH.
+#   (stubs/registry) is copied there afresh and named by MONO_REGISTRY_PATH.
 # - build/galvatia.exe is a copy of the Mono binary, and build/host/mono points at it: a program run
 #   as "build/galvatia.exe build/Galvatia.exe", or a test host that Mono runs from PATH, has the
 #   process image build/galvatia.exe, which the worker's case-insensitive check takes for
@@ -12,7 +12,7 @@ set -u
 root=$(cd "$(dirname "$0")/.." && pwd)
 export GALVATIA_STUBS="${GALVATIA_STUBS:-/tmp/galvatia-stubs}"
 mkdir -p "$GALVATIA_STUBS" "$root/build/host"
-[ -d "$GALVATIA_STUBS/registry" ] || cp -r "$root/stubs/registry" "$GALVATIA_STUBS/registry"
+rm -rf "$GALVATIA_STUBS/registry"; cp -r "$root/stubs/registry" "$GALVATIA_STUBS/registry"
 export MONO_REGISTRY_PATH="$GALVATIA_STUBS/registry"
 # The update stand-in offers the installed version unless a newer one is asked for.
 export GALVATIA_OFFER_VERSION="${GALVATIA_OFFER_VERSION:-0.15.2}"
