@@ -28,7 +28,21 @@ static class StudioHost
     /// <summary>Clears the settings the program keeps, so each test starts as a first run.</summary>
     public static void ResetSettings() { Registry.CurrentUser.DeleteSubKeyTree(@"Software\PulseStudio", false); }
 
-    public static Form Create() { return (Form)Activator.CreateInstance(typeof(Studio), true); }
+    /// <summary>
+    /// Creates the form; disposing it also ends its worker and its compact window, which a test's
+    /// form, disposed without being closed, would otherwise leave running for the next tests.
+    /// </summary>
+    public static Form Create()
+    {
+        var studio = (Form)Activator.CreateInstance(typeof(Studio), true);
+        studio.Disposed += delegate
+        {
+            Get<IDisposable>(studio, "hardware").Dispose();
+            Form compact = Get<Form>(studio, "compact");
+            if (compact != null) compact.Dispose();
+        };
+        return studio;
+    }
 
     /// <summary>Creates the form and shows it, which runs its start-up (Studio_Load).</summary>
     public static Form Start()
