@@ -94,6 +94,21 @@ public class LightingTests
     }
 
     [Fact]
+    public void PlayingSoundIsPackedAsEightBandsLowestFirst()
+    {
+        // 100 Hz and 5 kHz at 48 kHz: the bands of those tones light, the ones between stay dark.
+        var samples = new float[2048];
+        for (int i = 0; i < samples.Length; i++)
+            samples[i] = (float)(0.5 * Math.Sin(2 * Math.PI * 100 * i / 48000) + 0.5 * Math.Sin(2 * Math.PI * 5000 * i / 48000));
+        long packed = PlaybackSpectrum.Measure(samples, 48000);
+        int[] bands = Enumerable.Range(0, 8).Select(band => VuColors.Level(packed, band)).ToArray();
+        Assert.Equal(1, Array.IndexOf(bands, bands.Take(4).Max()));
+        Assert.Equal(6, Array.IndexOf(bands, bands.Max()));
+        Assert.Equal(new[] { 0, 0 }, new[] { bands[4], bands[5] });
+        Assert.Equal(0, PlaybackSpectrum.Measure(new float[2048], 48000));
+    }
+
+    [Fact]
     public void MusicModeShowsWhyPlaybackCannotBeCapturedAndShowsItsMeter()
     {
         using (Form studio = StartLighting())
