@@ -7,7 +7,9 @@
 #   as "build/galvatia.exe build/Galvatia.exe", or a test host that Mono runs from PATH, has the
 #   process image build/galvatia.exe, which the worker's case-insensitive check takes for
 #   ..\Galvatia.exe, as the window program's image is on Windows.
-# - the Chroma, update and account services run while the command runs (stubs/services).
+# - the Chroma, update and account services run while the command runs (stubs/services), and so
+#   does build/host/iCUE, a copy of sleep that stands for the iCUE application beside its SDK
+#   stand-in (native/cuesdk.c): the program looks for a process named iCUE.
 set -u
 root=$(cd "$(dirname "$0")/.." && pwd)
 export GALVATIA_STUBS="${GALVATIA_STUBS:-/tmp/galvatia-stubs}"
@@ -20,7 +22,11 @@ cp "$(readlink -f "$(command -v mono)")" "$root/build/galvatia.exe"
 ln -sf ../galvatia.exe "$root/build/host/mono"
 export PATH="$root/build/host:$PATH"
 "$root/stubs/services/start.sh" || exit 1
+cp "$(command -v sleep)" "$root/build/host/iCUE"
+"$root/build/host/iCUE" infinity &
+icue=$!
 "$@"
 status=$?
+kill "$icue"
 "$root/stubs/services/stop.sh"
 exit $status

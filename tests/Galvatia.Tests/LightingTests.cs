@@ -53,7 +53,10 @@ public class LightingTests
             Pick(studio, "Memória", "Respiração", "#00FF00");
             Pick(studio, "GPU", "Estática", "#0000FF");
             Pick(studio, Lamp, "Gota", "#FF00FF");
+            Pick(studio, "Teclado K55", "Estática", "#FF4FA3");
             Click(studio, "Salvar alteração", t => t == "Iluminação salva.");
+            Assert.Equal("device 0 K55 RGB: 1000=FF4FA3 1001=FF4FA3 1002=FF4FA3", Line("icue.txt", "device 0 "));
+            Assert.DoesNotContain("=000000", Line("icue.txt", "device 2 "));
             Assert.EndsWith("rgb #FF8000", Line("smbus.txt", "board led 12 "));
             Assert.StartsWith("dram 0x73 summary direct 0 mode 2 speed 2", Line("smbus.txt", "dram 0x73 summary"));
             Assert.EndsWith("effect #00FF00", Line("smbus.txt", "dram 0x73 led 7 "));
@@ -65,6 +68,7 @@ public class LightingTests
             Assert.EndsWith("rgb #000000", Line("smbus.txt", "board led 12 "));
             Assert.StartsWith("dram 0x73 led 7 direct #000000", Line("smbus.txt", "dram 0x73 led 7 "));
             Assert.StartsWith("gpu led 7 direct #000000", Line("nvapi.txt", "gpu led 7 "));
+            Assert.StartsWith("device 2 Lighting Node CORE: 189=000000 ", Line("icue.txt", "device 2 "));
             StudioHost.Pump(300);
             Assert.Equal("#000000", LampColor());
 
@@ -166,7 +170,7 @@ public class LightingTests
     [InlineData("GPU", 0L, "nvapi.txt", "gpu led 7 ", "direct #123456")]
     [InlineData(Lamp, 0L, "lamparray.txt", "lamparray-1|", "|#123456,")]
     [InlineData("Headset VOID", 0L, "icue.txt", "device 1 ", "=123456")]
-    [InlineData("Teclado K55", 0L, null, null, "Nenhum K55 RGB com interface USB de iluminação disponível.")]
+    [InlineData("Teclado K55", 0L, "icue.txt", "device 0 ", "=123456")]
     [InlineData("Ventoinha", 0L, null, null, "Dispositivo desconhecido.")]
     public void PaintTargetRoutesEachIdToItsDevice(string target, long bands, string file, string start, string expected)
     {
