@@ -305,13 +305,13 @@ internal sealed class Operations : IDisposable
     void RestoreCase()
     {
         // Applies only to channel 7. Other manual channels are left as they are.
-        boardDuty = -1; IControl c;
+        boardDuty = -1; boardCurve = false; IControl c;
         if (boardManual.TryGetValue(7, out c)) { c.SetDefault(); boardManual.Remove(7); }
     }
 
     void RestoreGpuCurve(IntPtr gpu)
     {
-        gpuCurves[gpu] = -1;
+        gpuCurves.Remove(gpu);
         foreach (var f in manual.Where(f => f.Item1 == gpu).ToArray()) Restore(f);
     }
 

@@ -87,10 +87,10 @@ internal class Polychrome : IDisposable {
                 // Direct mode is entered only on full updates; frames assume it is already active
                 // and just change colours.
                 if(!frame){SetMemoryRegister(addr,0x8020,1);SetMemoryRegister(addr,0x80a0,1);}
-                // With bands, each LED takes its own colour. The check below then compares every
-                // LED with the last colour computed.
+                // With bands, each LED takes its own colour, and the check below compares each LED
+                // with its own colour.
                 for(int led=0;led<8;led++){if(bands.HasValue)c=VuColors.Pixel(bands.Value,led,8);int reg=0x8100+led*3;DirectByte(addr,reg,c.R,frame);DirectByte(addr,reg+1,c.B,frame);DirectByte(addr,reg+2,c.G,frame);}
-                if(!frame){for(int led=0;led<8;led++){int reg=0x8100+led*3;if(MemoryRegister(addr,reg)!=c.R||MemoryRegister(addr,reg+1)!=c.B||MemoryRegister(addr,reg+2)!=c.G)throw new IOException("A RAM retornou uma cor diferente no módulo "+addr.ToString("X2")+".");}}
+                if(!frame){for(int led=0;led<8;led++){if(bands.HasValue)c=VuColors.Pixel(bands.Value,led,8);int reg=0x8100+led*3;if(MemoryRegister(addr,reg)!=c.R||MemoryRegister(addr,reg+1)!=c.B||MemoryRegister(addr,reg+2)!=c.G)throw new IOException("A RAM retornou uma cor diferente no módulo "+addr.ToString("X2")+".");}}
             }
         }
     }

@@ -104,9 +104,8 @@ class Polychrome : IDisposable {
 				if(bands!=null)c=VuColors.Pixel(bands.Value,i,8);
 				int reg=0x8100+3*i;DirectByte(addr,reg,c.R,frame);DirectByte(addr,reg+1,c.B,frame);DirectByte(addr,reg+2,c.G,frame);
 			}
-			// Read-back uses the last colour written, so with bands it checks every LED against
-			// LED 7's colour.
-			if(!frame)for(int i=0;i<8;i++){int reg=0x8100+3*i;if(MemoryRegister(addr,reg)!=c.R||MemoryRegister(addr,reg+1)!=c.B||MemoryRegister(addr,reg+2)!=c.G)throw new IOException("A RAM retornou uma cor diferente no módulo "+addr.ToString("X2")+".");}
+			// Read-back checks each LED against the colour written to it.
+			if(!frame)for(int i=0;i<8;i++){if(bands!=null)c=VuColors.Pixel(bands.Value,i,8);int reg=0x8100+3*i;if(MemoryRegister(addr,reg)!=c.R||MemoryRegister(addr,reg+1)!=c.B||MemoryRegister(addr,reg+2)!=c.G)throw new IOException("A RAM retornou uma cor diferente no módulo "+addr.ToString("X2")+".");}
 		}
 	}
 
@@ -260,7 +259,8 @@ class StrixLighting {
 			if(bands!=null)c=VuColors.Pixel(bands.Value,i,n);
 			int r=0x8100+3*i;Direct(r,c.R,frame);Direct(r+1,c.B,frame);Direct(r+2,c.G,frame);
 		}
-		// Only the first LED is read back, against the colour of the last LED written.
+		// Only the first LED is read back, against the colour written to it.
+		if(bands!=null)c=VuColors.Pixel(bands.Value,0,n);
 		if(!frame && (Read(0x8100)!=c.R || Read(0x8101)!=c.B || Read(0x8102)!=c.G)) throw new IOException("A leitura de retorno divergiu da cor enviada.");
 		return n;
 	}

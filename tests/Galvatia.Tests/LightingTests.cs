@@ -242,6 +242,7 @@ public class LightingTests
             gpu.Apply(Color.Black, true, HighBand);
             Assert.StartsWith("gpu led 0 direct #000000", Line("nvapi.txt", "gpu led 0 "));
             Assert.StartsWith("gpu led 7 direct #FF5420", Line("nvapi.txt", "gpu led 7 "));
+            Assert.Equal(8, gpu.Apply(Color.Black, false, HighBand));
             gpu.NativeEffect(7, Color.Red, 1);
             Assert.StartsWith("gpu summary direct 0 mode 7 speed 1", Line("nvapi.txt", "gpu summary"));
             StudioHost.StubFile("nvapi.txt", "gpu reg 0x1C03 = 0x21\n");

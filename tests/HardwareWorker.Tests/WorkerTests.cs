@@ -106,6 +106,35 @@ public class WorkerTests
         Reset();
     }
 
+    [Fact]
+    public void ACurveRefusedForAnUnreadableSensorIsNotDrivenByTheWatchdog()
+    {
+        Reset();
+        File.WriteAllText(Stub("cpu-temperature"), "0");
+        File.WriteAllText(Stub("gpu-temperature"), "0");
+        using (var operations = new Operations())
+        {
+            Assert.Throws<IOException>(() => operations.Execute(11, -1, 0, 0));
+            Assert.Equal("Sensor da GPU indisponível.", Assert.Throws<IOException>(() => operations.Execute(11, 0, 0, 0)).Message);
+            File.WriteAllText(Stub("cpu-temperature"), "60");
+            File.WriteAllText(Stub("gpu-temperature"), "60");
+            Thread.Sleep(2500);
+            Assert.DoesNotContain("7 software", File.Exists(Stub("nct6796d.txt")) ? Read("nct6796d.txt") : "");
+            Assert.DoesNotContain("mode manual", File.Exists(Stub("nvml.txt")) ? Read("nvml.txt") : "");
+        }
+        Reset();
+    }
+
+    [Fact]
+    public void AFullMemoryUpdateWithBandsReadsEachLedBackAgainstItsOwnColour()
+    {
+        Reset();
+        Polychrome.SetHardwareColor(Color.Black, true, false, 0, 2, unchecked((long)0xFF00000000000000));
+        Assert.Contains("dram 0x73 led 0 direct #000000", Read("smbus.txt"));
+        Assert.Contains("dram 0x73 led 7 direct #FF5420", Read("smbus.txt"));
+        Reset();
+    }
+
     [Theory]
     [InlineData(null, 2, null)]
     [InlineData("dram 0x73 reg 0x1000 = 0x42", 2, "O par de módulos A-DATA não corresponde ao perfil validado.")]
