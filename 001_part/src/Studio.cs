@@ -99,16 +99,20 @@ internal class Studio
                 if (!pawn && !test)
                 {
                     string installer = Path.Combine(root, "PawnIO_setup.exe");
+                    // The checked file stays open, shared for reading only, until the installer
+                    // ends, so it cannot be written or replaced between the check and the start.
                     using (var sha = SHA256.Create())
                     using (var input = File.OpenRead(installer))
+                    {
                         if (BitConverter.ToString(sha.ComputeHash(input)).Replace("-", "") != "1F519A22E47187F70A1379A48CA604981C4FCF694F4E65B734AAA74A9FBA3032")
                             throw new InvalidDataException("Falha na verificação do instalador PawnIO.");
-                    using (var process = Process.Start(new ProcessStartInfo(installer, "-install -silent") { UseShellExecute = false }))
-                    {
-                        process.WaitForExit();
-                        // 3010 is the Windows installer convention for success that needs a
-                        // restart, so it gets its own message rather than counting as a failure.
-                        dependency = process.ExitCode == 0 ? "PawnIO instalado." : process.ExitCode == 3010 ? "Reinicie o Windows para ativar PawnIO." : "Falha ao instalar PawnIO. Código " + process.ExitCode;
+                        using (var process = Process.Start(new ProcessStartInfo(installer, "-install -silent") { UseShellExecute = false }))
+                        {
+                            process.WaitForExit();
+                            // 3010 is the Windows installer convention for success that needs a
+                            // restart, so it gets its own message rather than counting as a failure.
+                            dependency = process.ExitCode == 0 ? "PawnIO instalado." : process.ExitCode == 3010 ? "Reinicie o Windows para ativar PawnIO." : "Falha ao instalar PawnIO. Código " + process.ExitCode;
+                        }
                     }
                 }
             }
