@@ -228,7 +228,7 @@ partial class Studio : Form {
             // restarted afterwards.
             timer.Stop();
             await Task.Delay(250);
-            Registry.CurrentUser.CreateSubKey(settingsPath).SetValue("LuzesAtuais", LightRuntime.SerializeLegacy(draft), RegistryValueKind.String);
+            using (RegistryKey current = Registry.CurrentUser.CreateSubKey(settingsPath)) current.SetValue("LuzesAtuais", LightRuntime.SerializeLegacy(draft), RegistryValueKind.String);
             // The same serialized draft is written under a second key as well as the settings
             // path.
             using (RegistryKey legacy = Registry.CurrentUser.CreateSubKey("Software\\Pulse1993")) legacy.SetValue("LuzesAtuais", LightRuntime.SerializeLegacy(draft), RegistryValueKind.String);
@@ -244,13 +244,15 @@ partial class Studio : Form {
         using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\PulseStudio\Perfis"))
             if (key != null) foreach (string name in key.GetValueNames()) if (names.FindStringExact(name) < 0) names.Items.Add(name);
         Action load = delegate { if (ReadProfile(names.Text)) { foreach (string id in effectPickers.Keys) LoadRow(id); lightFeedback.Text = "Perfil " + names.Text + " carregado."; } else lightFeedback.Text = "Nenhum perfil salvo."; };
-        names.SelectionChangeCommitted += delegate { load(); };
+        // While this event runs, Text still holds the previous entry, so the chosen item is put
+        // there before loading.
+        names.SelectionChangeCommitted += delegate { names.Text = (string)names.SelectedItem; load(); };
         var profileActions = new FlowLayoutPanel { AutoSize = true };
         page.Controls.Add(profileActions);
         ActionButton(profileActions, "Salvar no perfil", delegate {
             // Blank or whitespace-only names are refused before anything is written.
             if (string.IsNullOrWhiteSpace(names.Text)) { lightFeedback.Text = "Informe um nome para o perfil."; return; }
-            Registry.CurrentUser.CreateSubKey(lightProfiles).SetValue(names.Text, LightRuntime.SerializeLegacy(draft), RegistryValueKind.String);
+            using (RegistryKey profiles = Registry.CurrentUser.CreateSubKey(lightProfiles)) profiles.SetValue(names.Text, LightRuntime.SerializeLegacy(draft), RegistryValueKind.String);
             // A profile name is added to the list only once, even when an existing profile is
             // overwritten.
             if (names.FindStringExact(names.Text) < 0) names.Items.Add(names.Text);
@@ -327,10 +329,11 @@ partial class Studio : Form {
         if (string.Equals(Convert.ToString(Registry.GetValue(@"HKEY_LOCAL_MACHINE\HARDWARE\DESCRIPTION\System\BIOS", "BaseBoardProduct", "")), "X570 Steel Legend", StringComparison.OrdinalIgnoreCase)) {
             Note(p, "ASRock X570 Steel Legend", "Cor fixa nos LEDs da placa e nas saídas de iluminação sincronizadas. O Pulse solicita acesso ao hardware uma vez por sessão.");
             ActionButton(p, "Escolher cor da placa", delegate {
-                LightChoice choice = draft["_mobo"];
+                LightChoice choice; draft.TryGetValue("_mobo", out choice);
                 // A stored colour is used only for the "Fixo" mode and when it fits in 24 bits.
-                // That check keeps Rgb >> 16 within the 0–255 range that FromArgb accepts.
-                Color color = choice.Mode == "Fixo" && choice.Rgb <= 0xFFFFFF
+                // That check keeps Rgb >> 16 within the 0–255 range that FromArgb accepts. A
+                // device with no entry starts from white.
+                Color color = choice != null && choice.Mode == "Fixo" && choice.Rgb <= 0xFFFFFF
                     ? Color.FromArgb(choice.Rgb >> 16, (choice.Rgb >> 8) & 255, choice.Rgb & 255) : Color.White;
                 ColorPicker("_mobo", color);
             });
@@ -338,8 +341,8 @@ partial class Studio : Form {
             Note(p, "Memória A-DATA", "Aplicar a mesma cor aos dois módulos compatíveis. Cada módulo expõe oito LEDs.");
             var memStatus = new Label();
             ActionButton(p, "Cor da memória", delegate {
-                LightChoice choice = draft["_dram"];
-                Color color = choice.Mode == "Fixo" && choice.Rgb <= 0xFFFFFF
+                LightChoice choice; draft.TryGetValue("_dram", out choice);
+                Color color = choice != null && choice.Mode == "Fixo" && choice.Rgb <= 0xFFFFFF
                     ? Color.FromArgb(choice.Rgb >> 16, (choice.Rgb >> 8) & 255, choice.Rgb & 255) : Color.White;
                 ColorPicker("_dram", color);
             });
@@ -350,8 +353,8 @@ partial class Studio : Form {
             Note(p, "ROG Strix RTX 3070 Ti", "Controle direto dos LEDs pelo driver NVIDIA.");
             var gpuStatus = new Label();
             ActionButton(p, "Cor da GPU", delegate {
-                LightChoice choice = draft["_gpu"];
-                Color color = choice.Mode == "Fixo" && choice.Rgb <= 0xFFFFFF
+                LightChoice choice; draft.TryGetValue("_gpu", out choice);
+                Color color = choice != null && choice.Mode == "Fixo" && choice.Rgb <= 0xFFFFFF
                     ? Color.FromArgb(choice.Rgb >> 16, (choice.Rgb >> 8) & 255, choice.Rgb & 255) : Color.White;
                 ColorPicker("_gpu", color);
             });
@@ -366,8 +369,8 @@ partial class Studio : Form {
         bool keyboard = KeyboardLighting.Find() != null;
         Note(p, "Teclado USB", keyboard ? "Corsair K55 RGB · três zonas" : "Nenhum K55 RGB com interface USB de iluminação disponível.");
         var keyboardButton = ActionButton(p, "Cor do teclado", delegate {
-            LightChoice choice = draft["_kb"];
-            Color color = choice.Mode == "Fixo" && choice.Rgb <= 0xFFFFFF ? Color.FromArgb(choice.Rgb >> 16, (choice.Rgb >> 8) & 255, choice.Rgb & 255) : Color.White;
+            LightChoice choice; draft.TryGetValue("_kb", out choice);
+            Color color = choice != null && choice.Mode == "Fixo" && choice.Rgb <= 0xFFFFFF ? Color.FromArgb(choice.Rgb >> 16, (choice.Rgb >> 8) & 255, choice.Rgb & 255) : Color.White;
             ColorPicker("_kb", color);
         });
         // The keyboard button stays visible but is disabled when no K55 with a lighting interface

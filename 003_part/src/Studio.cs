@@ -313,8 +313,9 @@ internal partial class Studio : Form
                                 new Rectangle((png.Width - side) / 2, (png.Height - side) / 2, side, side),
                                 GraphicsUnit.Pixel);
                         }
-                        resized = true; avatar.Image = bitmap;
-                    } finally { if (!resized) bitmap.Dispose(); }
+                        // The bitmap it replaces is released.
+                        resized = true; using (avatar.Image) avatar.Image = bitmap;
+                    } finally { png.Dispose(); if (!resized) bitmap.Dispose(); }
                 }
             } catch { avatar.Image = null; } };
             var profileNameLabel = label("Nome de exibição");
