@@ -1,5 +1,5 @@
 // Stand-in for LibreHardwareMonitorLib (namespace LibreHardwareMonitor.Hardware), only the members
-// that 002_part/src/HardwareWorker.cs uses. It stands for the motherboard "ASRock X570 Steel Legend"
+// that HardwareWorker/src/HardwareWorker.cs uses. It stands for the motherboard "ASRock X570 Steel Legend"
 // with its Super I/O chip "Nuvoton NCT6796D-R" (7 fan tachometers and 7 PWM controls; channel N is
 // sensor Index N-1, channel 2 is a pump) and for the CPU with its "Core (Tctl/Tdie)" temperature.
 // State lives in files under $GALVATIA_STUBS (default /tmp/galvatia-stubs):

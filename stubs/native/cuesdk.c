@@ -1,5 +1,5 @@
 /* Stand-in for CUESDK.x64_2019.dll, the Corsair iCUE SDK v3 (flat C API, protocol 16), together
- * with the iCUE service behind it. Only the calls 003_part/src/CueLights.cs makes:
+ * with the iCUE service behind it. Only the calls Galvatia/src/CueLights.cs makes:
  *   CorsairPerformProtocolHandshake, CorsairGetLastError, CorsairGetDeviceCount,
  *   CorsairGetDeviceInfo, CorsairGetLedPositionsByDeviceIndex,
  *   CorsairSetLedsColorsBufferByDeviceIndex, CorsairSetLedsColorsFlushBuffer,
