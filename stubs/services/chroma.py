@@ -1,7 +1,8 @@
 #!/usr/bin/env python3
 """Stand-in for Razer Chroma's local REST service (Razer Synapse / Chroma SDK server) on
-http://127.0.0.1:54235, for the calls Galvatia makes (Studio.9.cs ScanIntegrations, Studio.8.cs
-connect, Studio.2.cs LocalJson / ForgetChroma / closeChroma). Python 3 standard library only.
+http://127.0.0.1:54235, for the calls Galvatia makes (Studio.Integrations.cs
+ScanIntegrations, Studio.IntegrationEntries.cs, Studio.Main.cs LocalJson / ForgetChroma). Python 3
+standard library only.
 
 Run in the foreground:  python3 stubs/services/chroma.py [--port 54235] [--heartbeat-timeout 15]
                                                          [--session-uri TEMPLATE]

@@ -1,7 +1,8 @@
 #!/bin/bash
 # Stand-in for the Internet's part in reaching Pulse 1993's update server and account API: makes the
 # names the code uses unchanged (studio-updates.example, Studio.cs updateOrigin; updates.example,
-# Studio.5.cs/Studio.6.cs) resolve to 127.0.0.1 and carry a certificate that Mono and curl trust.
+# Studio.Types.cs/Studio.Account.cs) resolve to 127.0.0.1 and carry a certificate that Mono and curl
+# trust.
 # Run as root; safe to run again (keeps an existing CA and certificate while they are valid).
 #   1. adds "127.0.0.1 <name>" to /etc/hosts for each name that is missing;
 #   2. creates a local certificate authority and a server certificate for both names (and localhost,
