@@ -602,7 +602,7 @@ internal partial class Studio
 
             public void Choose(object sender, EventArgs e)
             {
-                new ap.aq { mv = new ap { mr = Menu.owner }, type = Type }.AddWidget(sender, e);
+                new WidgetBoardScope.WidgetAddition { scope = new WidgetBoardScope { owner = Menu.owner }, type = Type }.AddWidget(sender, e);
             }
         }
     }

@@ -10,23 +10,23 @@ using System.Windows.Forms;
 
 internal partial class Studio : Form
 {
-    private sealed partial class ap
+    private sealed partial class WidgetBoardScope
     {
-        public Studio mr;
+        public Studio owner;
 
-        internal sealed partial class aq
+        internal sealed partial class WidgetAddition
         {
-            public ap mv;
+            public WidgetBoardScope scope;
             public WidgetType type;
 
             public void AddWidget(object sender, System.EventArgs e)
             {
                 // The new widget starts at the default location of its original card, is selected,
                 // then saved and redrawn.
-                mv.mr.selectedWidget = new Studio.WidgetPlacement(type, Studio.originalCards[(int)type].Location);
-                mv.mr.placements.Add(mv.mr.selectedWidget);
-                mv.mr.SaveWidgetLayout();
-                mv.mr.widgetBoard.Invalidate();
+                scope.owner.selectedWidget = new Studio.WidgetPlacement(type, Studio.originalCards[(int)type].Location);
+                scope.owner.placements.Add(scope.owner.selectedWidget);
+                scope.owner.SaveWidgetLayout();
+                scope.owner.widgetBoard.Invalidate();
             }
         }
     }

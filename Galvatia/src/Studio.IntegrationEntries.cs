@@ -27,50 +27,50 @@ internal partial class Studio : Form
     }
 
     // The integration scan's closures: each list entry paints through one of them.
-    private sealed class bo
+    private sealed class IntegrationScope
     {
         public Label status;
-        public Studio qz;
+        public Studio owner;
     }
 
-    private sealed class bp
+    private sealed class CueEntry
     {
-        public bo ra;
-        public CueLights.Device d;
+        public IntegrationScope scope;
+        public CueLights.Device device;
 
-        public Task rb(Color c)
+        public Task Apply(Color c)
         {
-            ra.qz.cue.Apply(d, c, null);
+            scope.owner.cue.Apply(device, c, null);
             return Task.FromResult(0);
         }
     }
 
-    private sealed class bq
+    private sealed class AuraEntry
     {
-        public bo rc;
-        public object dev;
+        public IntegrationScope scope;
+        public object device;
 
-        public Task rd(Color c)
+        public Task Apply(Color c)
         {
-            ((dynamic)rc.qz.aura).SwitchMode();
+            ((dynamic)scope.owner.aura).SwitchMode();
             // Packs the colour as 0x00BBGGRR, red in the low byte; for example pure red
             // (255,0,0) becomes 255 and pure blue becomes 16711680.
-            foreach (var light in ((dynamic)dev).Lights) light.Color = c.R | (c.G << 8) | (c.B << 16);
-            ((dynamic)dev).Apply();
+            foreach (var light in ((dynamic)device).Lights) light.Color = c.R | (c.G << 8) | (c.B << 16);
+            ((dynamic)device).Apply();
             return Task.FromResult(0);
         }
     }
 
-    private sealed class br
+    private sealed class ChromaSession
     {
-        public bo rf;
+        public IntegrationScope scope;
         // Guards against overlapping ticks: a slow heartbeat request makes the next tick return
         // early instead of stacking PUT calls.
         public bool busy;
 
-        public async void rg(object sender, EventArgs args)
+        public async void OnHeartbeat(object sender, EventArgs args)
         {
-            Studio studio = rf.qz;
+            Studio studio = scope.owner;
             if (busy || studio.chromaUri == null) return;
             busy = true;
             try
@@ -82,7 +82,7 @@ internal partial class Studio : Form
                 // The first failed heartbeat stops the timer, so the session is not retried
                 // until the user connects again.
                 if (studio.heartbeat != null) studio.heartbeat.Stop();
-                rf.status.Text = "Razer Chroma desconectado. Busque novamente.";
+                scope.status.Text = "Razer Chroma desconectado. Busque novamente.";
             }
             finally
             {
@@ -91,15 +91,15 @@ internal partial class Studio : Form
         }
     }
 
-    private sealed class bs
+    private sealed class ChromaGroup
     {
-        public br rh;
-        public bo ri;
+        public ChromaSession session;
+        public IntegrationScope scope;
         public string route;
 
-        public async Task rj(Color c)
+        public async Task Apply(Color c)
         {
-            Studio studio = ri.qz;
+            Studio studio = scope.owner;
             var result = studio.json.Deserialize<Dictionary<string, object>>(await LocalJson(studio.chromaUri + "/chromalink/" + route.ToLowerInvariant(), "PUT", studio.json.Serialize(new { effect = "CHROMA_STATIC", param = new { color = c.R | (c.G << 8) | (c.B << 16) } })));
             // A reply without a "result" key, or with a nonzero one, counts as a rejected
             // colour.
@@ -108,28 +108,28 @@ internal partial class Studio : Form
         }
     }
 
-    private sealed class bt
+    private sealed class LampEntry
     {
-        public bo rk;
+        public IntegrationScope scope;
         public string id;
 
-        public Task rl(Color c)
+        public Task Apply(Color c)
         {
-            return rk.qz.PaintTarget(id, c, false, null);
+            return scope.owner.PaintTarget(id, c, false, null);
         }
     }
 
     // The Chroma session request: the application's author and its description.
-    private sealed class bk<TName, TContact>
+    private sealed class ChromaAuthor<TName, TContact>
     {
-        public bk(TName name, TContact contact) { this.name = name; this.contact = contact; }
+        public ChromaAuthor(TName name, TContact contact) { this.name = name; this.contact = contact; }
         public TName name { get; private set; }
         public TContact contact { get; private set; }
     }
 
-    private sealed class bl<TTitle, TDescription, TAuthor, TDevices, TCategory>
+    private sealed class ChromaApplication<TTitle, TDescription, TAuthor, TDevices, TCategory>
     {
-        public bl(TTitle title, TDescription description, TAuthor author, TDevices device_supported, TCategory category)
+        public ChromaApplication(TTitle title, TDescription description, TAuthor author, TDevices device_supported, TCategory category)
         {
             this.title = title; this.description = description; this.author = author;
             this.device_supported = device_supported; this.category = category;

@@ -45,9 +45,9 @@ internal partial class Studio : Form
 
 	private async Task ScanIntegrations(ComboBox list, Label status)
 	{
-		bo scope = new bo();
+		IntegrationScope scope = new IntegrationScope();
 		scope.status = status;
-		scope.qz = this;
+		scope.owner = this;
 		// Ends any previous external lighting session before the list is rebuilt, so the old
 		// heartbeat and handlers do not keep running beside new ones.
 		EndExternal();
@@ -65,13 +65,13 @@ internal partial class Studio : Form
 			{
 				foreach (CueLights.Device device in await cue.Devices())
 				{
-					bp entry = new bp();
-					entry.ra = scope;
-					entry.d = device;
+					CueEntry entry = new CueEntry();
+					entry.scope = scope;
+					entry.device = device;
 					list.Items.Add(new IntegratedLight
 					{
-						Name = "Corsair · " + entry.d.model,
-						Apply = entry.rb
+						Name = "Corsair · " + entry.device.model,
+						Apply = entry.Apply
 					});
 				}
 			}
@@ -88,14 +88,14 @@ internal partial class Studio : Form
 				aura = Activator.CreateInstance(auraType);
 				foreach (object device in ((dynamic)aura).Enumerate(0))
 				{
-					bq capture = new bq();
-					capture.rc = scope;
-					capture.dev = device;
-					auraDevices.Add(capture.dev);
+					AuraEntry capture = new AuraEntry();
+					capture.scope = scope;
+					capture.device = device;
+					auraDevices.Add(capture.device);
 					list.Items.Add(new IntegratedLight
 					{
-						Name = "ASUS Aura · " + ((dynamic)capture.dev).Name,
-						Apply = capture.rd
+						Name = "ASUS Aura · " + ((dynamic)capture.device).Name,
+						Apply = capture.Apply
 					});
 				}
 			}
@@ -121,9 +121,9 @@ internal partial class Studio : Form
 		{
 			try
 			{
-				br session = new br();
-				session.rf = scope;
-				string payload = json.Serialize(new bl<string, string, bk<string, string>, string[], string>("Pulse 1993", "Iluminação", new bk<string, string>("Pulse 1993", "Pulse 1993"), chromaTypes, "application"));
+				ChromaSession session = new ChromaSession();
+				session.scope = scope;
+				string payload = json.Serialize(new ChromaApplication<string, string, ChromaAuthor<string, string>, string[], string>("Pulse 1993", "Iluminação", new ChromaAuthor<string, string>("Pulse 1993", "Pulse 1993"), chromaTypes, "application"));
 				Dictionary<string, object> reply = json.Deserialize<Dictionary<string, object>>(await LocalJson(endpoint, "POST", payload));
 				Uri uri;
 				// The session address returned by the local service is accepted only if it is an
@@ -136,14 +136,14 @@ internal partial class Studio : Form
 				chromaUri = "http://127.0.0.1:" + uri.Port + "/chromasdk";
 				foreach (string route in chromaTypes)
 				{
-					bs group = new bs();
-					group.rh = session;
-					group.ri = scope;
+					ChromaGroup group = new ChromaGroup();
+					group.session = session;
+					group.scope = scope;
 					group.route = route;
 					list.Items.Add(new IntegratedLight
 					{
 						Name = "Razer Chroma · " + group.route + " (grupo)",
-						Apply = group.rj
+						Apply = group.Apply
 					});
 				}
 				// The heartbeat is created only after every group entry has been added; a failure
@@ -153,7 +153,7 @@ internal partial class Studio : Form
 				{
 					Interval = 3000
 				};
-				heartbeat.Tick += session.rg;
+				heartbeat.Tick += session.OnHeartbeat;
 				heartbeat.Start();
 			}
 			catch (Exception ex)
@@ -165,13 +165,13 @@ internal partial class Studio : Form
 		{
 			foreach (DeviceInformation device in await ReadOperation(DeviceInformation.FindAllAsync(LampArray.GetDeviceSelector())))
 			{
-				bt lamp = new bt();
-				lamp.rk = scope;
+				LampEntry lamp = new LampEntry();
+				lamp.scope = scope;
 				lamp.id = "Lamp|" + device.Id;
 				list.Items.Add(new IntegratedLight
 				{
 					Name = "Windows · " + device.Name,
-					Apply = lamp.rl
+					Apply = lamp.Apply
 				});
 			}
 		}
