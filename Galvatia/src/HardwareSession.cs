@@ -20,7 +20,7 @@ internal sealed class HardwareSession : IDisposable
 
     public bool Active { get { lock (gate) return pipe != null && pipe.IsConnected && !worker.HasExited; } }
 
-    public string ReadJson() { return Send(6, 0, 0, 0); }
+    public string ReadCpuTemperature() { return Send(6, 0, 0, 0); }
 
     public string Send(byte op, int a, int b, int c)
     {

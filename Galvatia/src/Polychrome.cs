@@ -123,28 +123,28 @@ class Polychrome : IDisposable {
 				// A retained instance is reused and never disposed here; only a Polychrome opened
 				// for this call is disposed on exit.
 				using(var opened=retained==null?new Polychrome():null){
-					var t=retained??opened;
+					var hardware=retained??opened;
 					// Port(-1) reads the current PIIX4 port so the finally block can restore it
 					// whatever happens below.
-					int old=t.Port(-1);
+					int old=hardware.Port(-1);
 					try{
 						// Memory modules sit behind port 0 and the board controller behind port 1.
-						if(memory){t.Port(0);t.PaintMemory(color,frame,effect,speed,bands);return;}
-						t.Port(1);
+						if(memory){hardware.Port(0);hardware.PaintMemory(color,frame,effect,speed,bands);return;}
+						hardware.Port(1);
 						if(!frame){
-							var banner=t.Read(0x00);var id=t.Read(0x33);
+							var banner=hardware.Read(0x00);var id=hardware.Read(0x33);
 							if(!banner.SequenceEqual(new byte[]{3,4})||!id.SequenceEqual(new byte[]{1,1,0,6,5,0x50}))throw new IOException("Perfil de iluminação diferente do validado para a X570 Steel Legend.");
 						}
 						if(!frame){
 							// Effect numbers map to controller modes: 5 to 30, 8 to 28, 7 to 29, 2
 							// and 16 to 18, 3 to 19, anything else to 17.
 							byte mode=effect==5?(byte)30:effect==8?(byte)28:effect==7?(byte)29:effect==2||effect==16?(byte)18:effect==3?(byte)19:(byte)17;
-							t.WriteBlock(0x30,mode);
+							hardware.WriteBlock(0x30,mode);
 							if(effect!=0){
 								// Speed indexes these five-entry tables, so it must be 0 to 4; for
 								// mode 19 speed 2 sends 77.
 								int[] codes=effect==5?new[]{2,5,8,13,18}:mode==18?new[]{2,4,6,8,10}:mode==19?new[]{5,40,77,120,160}:new[]{2,9,17,24,32};
-								t.WriteBlock(mode,(byte)codes[speed]);
+								hardware.WriteBlock(mode,(byte)codes[speed]);
 							}
 						}
 						// Effect 5 sets only the mode and writes no per-pixel colours.
@@ -153,18 +153,18 @@ class Polychrome : IDisposable {
 							if(bands!=null)color=VuColors.Pixel(bands.Value,i,14);
 							// In frame mode an LED already holding this ARGB value is skipped, so
 							// only changed pixels cost SMBus writes.
-							if(frame&&t.boardPixels[i]==color.ToArgb())continue;
+							if(frame&&hardware.boardPixels[i]==color.ToArgb())continue;
 							// The fourteenth board LED is addressed as pixel 25, not 13, so loop
 							// index 13 maps to 25.
 							int pixel=i==13?25:i;
 							// Pixel indices whose bit is set in 0x1ffc (2 through 12) take red and
 							// green swapped on the wire; pixel 0, 1 and 25 take R,G,B as given.
 							bool rotated=(0x1ffc&(1<<pixel))!=0;
-							t.WriteBlock(0x31,(byte)pixel);
-							t.WriteBlock(0x34,rotated?color.G:color.R,rotated?color.R:color.G,color.B);
-							t.boardPixels[i]=color.ToArgb();
+							hardware.WriteBlock(0x31,(byte)pixel);
+							hardware.WriteBlock(0x34,rotated?color.G:color.R,rotated?color.R:color.G,color.B);
+							hardware.boardPixels[i]=color.ToArgb();
 						}
-					}finally{t.Port(old);}
+					}finally{hardware.Port(old);}
 				}
 			}finally{if(own)mutex.ReleaseMutex();}
 		}

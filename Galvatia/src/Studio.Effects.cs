@@ -41,7 +41,7 @@ internal partial class Studio : Form
                 lamp.SetColor(Windows.UI.Color.FromArgb(255, c.R, c.G, c.B));
                 results.Add(device.Name + " · Cor aplicada");
             }
-            catch (Exception a) { results.Add(device.Name + " · " + a.Message); }
+            catch (Exception error) { results.Add(device.Name + " · " + error.Message); }
         }
         rgbStatus.Text = string.Join(Environment.NewLine, results);
     }
@@ -54,7 +54,7 @@ internal partial class Studio : Form
         return (sender, e) =>
         {
             try { action(); }
-            catch (Exception a) { MessageBox.Show(this, a.Message, Text); }
+            catch (Exception error) { MessageBox.Show(this, error.Message, Text); }
         };
     }
 
@@ -117,7 +117,7 @@ internal partial class Studio : Form
                 await Task.Delay(wait);
             }
         }
-        catch (Exception a) { if (!IsDisposed) status.Text = id + " · " + a.Message; }
+        catch (Exception error) { if (!IsDisposed) status.Text = id + " · " + error.Message; }
     }
 
     private async Task<bool> StartNativeEffect(string target, LightChoice choice)

@@ -12,7 +12,7 @@ internal partial class Studio : Form
     /// Fire-and-forget close: network and IO failures are swallowed so closing never reports an
     /// error, but any other exception escapes an async void method.
     /// </summary>
-    private async void closeChroma(string uri)
+    private async void CloseChroma(string uri)
     {
         try
         {

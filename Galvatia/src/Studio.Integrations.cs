@@ -187,7 +187,7 @@ internal partial class Studio : Form
 		scope.status.Text = string.Join(Environment.NewLine, notes);
 	}
 
-	private async void Studio_Load(object sender, EventArgs e)
+	private async void Studio_Shown(object sender, EventArgs e)
 	{
 		RefreshReadings();
 		StartCooling();

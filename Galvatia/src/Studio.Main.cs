@@ -261,7 +261,7 @@ internal partial class Studio: Form
     {
         // If the first DELETE fails with any error other than ChromaConflict, the remaining routes
         // are not tried. On ChromaConflict the cleanup continues with the other paths.
-        try { await LocalJson(uri + "/remote/reconnect", "DELETE", null); } catch (WebException ex) { if (AppleJson.ApiError(ex.Response) != ChromaConflict) return; }
+        try { await LocalJson(uri + "/remote/reconnect", "DELETE", null); } catch (WebException ex) { if (HttpReply.StatusCode(ex.Response) != ChromaConflict) return; }
         try { await LocalJson(uri + "/razer/remote/reconnect", "DELETE", null); } catch (WebException) { }
         try { await LocalJson(uri + "/razer/remote/route", "DELETE", null); } catch (WebException) { }
         try { await LocalJson(uri + "/remote/route", "DELETE", null); } catch (WebException) { }
@@ -328,8 +328,8 @@ internal partial class Studio: Form
     {
         try
         {
-            nv = nvmlInit_v2() == 0;
-            if (nv)
+            nvmlStarted = nvmlInit_v2() == 0;
+            if (nvmlStarted)
             {
                 uint count;
                 Check(nvmlDeviceGetCount_v2(out count));
@@ -429,7 +429,7 @@ internal partial class Studio: Form
         // The await hands control back to the message loop, so later ticks can fire while a sample
         // is still running. The sampler's flag drops those ticks so samples never overlap.
         timer.Tick += new Sampler { owner = this }.OnTick;
-        Shown += Studio_Load;
+        Shown += Studio_Shown;
         FormClosing += (sender, e) =>
         {
             stopEffects = true;
@@ -442,7 +442,7 @@ internal partial class Studio: Form
             }
         };
         // NVML is shut down only if its init succeeded.
-        FormClosed += (a, b) => { timer.Stop(); opened.Clear(); if (nv) nvmlShutdown(); };
+        FormClosed += (a, b) => { timer.Stop(); opened.Clear(); if (nvmlStarted) nvmlShutdown(); };
     }
 
     readonly PageDeck tabs = new PageDeck();

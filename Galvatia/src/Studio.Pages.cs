@@ -14,17 +14,17 @@ using Microsoft.Win32;
 partial class Studio : Form {
     void BuildSpecs() {
         var page = Page("Especificações");
-        var detected = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, Tag = "specs", Name = "forgeDetected" };
+        var detected = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, Tag = "specs", Name = "specsDetected" };
         page.Controls.Add(detected);
         Note(page, "Componentes informados por você", "Digite o tipo e o modelo dos componentes que faltam, um por linha.");
-        var notes = new TextBox { Multiline = true, Width = 520, Height = 110, ScrollBars = ScrollBars.Vertical, Name = "forgeNotes" };
+        var notes = new TextBox { Multiline = true, Width = 520, Height = 110, ScrollBars = ScrollBars.Vertical, Name = "specsNotes" };
         page.Controls.Add(notes);
         using (RegistryKey key = Registry.CurrentUser.OpenSubKey(settingsPath))
             if (key != null) notes.Text = (string)key.GetValue("Componentes", "");
-        var result = new Label { Name = "forgeResult" };
+        var result = new Label { Name = "specsResult" };
         Status(page, result);
-        // A pending entry sits in the detected list until OpenForge's inventory replaces it.
-        Shown += delegate { detected.Controls.Add(Info("Pendente", "Consultando BIOS, firmware e drivers")); OpenForge(page, EventArgs.Empty); };
+        // A pending entry sits in the detected list until OpenSpecs replaces it with the inventory.
+        Shown += delegate { detected.Controls.Add(Info("Pendente", "Consultando BIOS, firmware e drivers")); OpenSpecs(page, EventArgs.Empty); };
     }
 
     /// <summary>
@@ -461,18 +461,18 @@ partial class Studio : Form {
         var side = new FlowLayoutPanel { Dock = DockStyle.Left, Width = 178, BackColor = rail, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(12, 28, 12, 12) };
         var wordmark = new Wordmark { Width = 148, Height = 66, Margin = new Padding(6, 0, 0, 18), AccessibleName = "Pulse 1993" };
         side.Controls.Add(wordmark);
-        var rightRail = new Panel { Dock = DockStyle.Left, Width = 178, BackColor = rail };
+        var navRail = new Panel { Dock = DockStyle.Left, Width = 178, BackColor = rail };
         side.Dock = DockStyle.Fill; side.AutoScroll = true;
-        rightRail.Controls.Add(side);
-        rightRail.Controls.Add(new Label { Dock = DockStyle.Bottom, Height = widgetHeader, Padding = new Padding(18, 4, 0, 0),
+        navRail.Controls.Add(side);
+        navRail.Controls.Add(new Label { Dock = DockStyle.Bottom, Height = widgetHeader, Padding = new Padding(18, 4, 0, 0),
             ForeColor = Color.FromArgb(145, 164, 175), Text = "Versão 0.15.2" });
-        Controls.Add(rightRail);
+        Controls.Add(navRail);
         var heading = new Label { Dock = DockStyle.Top, Height = 74, Padding = new Padding(24, 12, 0, 0), TextAlign = ContentAlignment.MiddleLeft,
             Font = new Font("Segoe UI", 24f, FontStyle.Bold), BackColor = surface };
         Controls.Add(heading);
         // Docking follows child order: the rail and heading claim their edges first, and the tabs
         // at index 0 fill the remaining space.
-        Controls.SetChildIndex(rightRail, 2); Controls.SetChildIndex(heading, 1); Controls.SetChildIndex(tabs, 0);
+        Controls.SetChildIndex(navRail, 2); Controls.SetChildIndex(heading, 1); Controls.SetChildIndex(tabs, 0);
         tabs.BackColor = surface;
         tabs.TabStop = false;
         var buttons = new Dictionary<ScreenPage, Button>();

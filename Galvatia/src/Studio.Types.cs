@@ -12,8 +12,8 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 partial class Studio : Form {
- private string Lhm() => hardware.Send(6, 0, 0, 0);
- private string Hm() => hardware.Send(5, 0, 0, 0);
+ private string ReadCpuTemperature() => hardware.Send(6, 0, 0, 0);
+ private string ReadFanTable() => hardware.Send(5, 0, 0, 0);
  private sealed class PulseRelease {
   public Version Version;
   public string Hash;
@@ -33,7 +33,7 @@ partial class Studio : Form {
    return new PulseRelease{Version=v, Hash=has?installer:h, Installer=has};
   }
  }
- private static PulseRelease New() {
+ private static PulseRelease FetchLatestRelease() {
   var request = (HttpWebRequest)WebRequest.Create("https://updates.example/updates/latest.json");
   // Connecting and reading are each limited to 12 s. Redirects are not followed, so only a
   // response from this exact URL gets parsed.
@@ -50,7 +50,7 @@ partial class Studio : Form {
   checkingUpdate=true;
   if(manual) updateStatus.Text="Consultando atualizações…";
   try {
-   PulseRelease release = await Task.Run(New);
+   PulseRelease release = await Task.Run(FetchLatestRelease);
    // The form may have closed while the request was running, so its controls must not be touched
    // afterwards.
    if(IsDisposed || Disposing) return;
@@ -74,7 +74,7 @@ partial class Studio : Form {
   ShowFull();
   await DownloadAvailableUpdate();
  }
- private void crit(object sender, FormClosingEventArgs e) {
+ private void RestoreFansOnClosing(object sender, FormClosingEventArgs e) {
   // Effects are stopped before fan control is handed back.
   stopEffects=true;
   // Iterates over a copy, so any change to manual during the loop does not break enumeration.
@@ -84,10 +84,10 @@ partial class Studio : Form {
    try { Restore(i); } catch(Exception ex) { e.Cancel=true; MessageBox.Show("Falha ao restaurar controle automático: "+ex.Message); return; }
   }
  }
- private void cls(object p, FormClosedEventArgs e) {
+ private void ShutDownOnClosed(object sender, FormClosedEventArgs e) {
   timer.Stop();
   opened.Clear();
-  if(nv) nvmlShutdown();
+  if(nvmlStarted) nvmlShutdown();
  }
  private sealed class WidgetPlacement {
   public WidgetType Type; public Point Position;
@@ -135,9 +135,9 @@ partial class Studio : Form {
   public static string ColorName(int rgb) { return "Estática"; }
  }
  private static class PulseLighting { public const int PulsarPink = 0xFF4FA3; }
- private static class AppleJson {
+ private static class HttpReply {
   // The HTTP status of a refused request, or 0 when there was no HTTP answer.
-  public static int ApiError(WebResponse response) { var http=response as HttpWebResponse; return http==null ? 0 : (int)http.StatusCode; }
+  public static int StatusCode(WebResponse response) { var http=response as HttpWebResponse; return http==null ? 0 : (int)http.StatusCode; }
  }
  const int ChromaConflict = 409;
  public sealed class LightChoice { public string Mode { get; set; } public int Rgb { get; set; } }
@@ -147,8 +147,8 @@ partial class Studio : Form {
   protected override void OnPaint(PaintEventArgs e) {
    base.OnPaint(e); Graphics g=e.Graphics; g.SmoothingMode=SmoothingMode.AntiAlias;
    using(var brush=new SolidBrush(mint))
-   using(var noto=new Font(brandFamily,37f,FontStyle.Regular,GraphicsUnit.Pixel)) {
-    g.DrawString("Pulse",noto,brush,0f,-3f,StringFormat.GenericTypographic);
+   using(var brandFont=new Font(brandFamily,37f,FontStyle.Regular,GraphicsUnit.Pixel)) {
+    g.DrawString("Pulse",brandFont,brush,0f,-3f,StringFormat.GenericTypographic);
     // The digit transforms are saved here and restored after drawing, so the "Pulse" text stays
     // unaffected.
     var state=g.Save(); g.TranslateTransform(8f,46f); g.ScaleTransform(.71f,.71f);

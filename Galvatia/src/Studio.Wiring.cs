@@ -75,8 +75,8 @@ internal partial class Studio : Form
             {
             if (activate || hardware.Active)
                 {
-                string trace = await Task.Run(() => hardware.ReadJson());
-                reading = double.Parse(trace, CultureInfo.InvariantCulture);
+                string temperature = await Task.Run(() => hardware.ReadCpuTemperature());
+                reading = double.Parse(temperature, CultureInfo.InvariantCulture);
                 enableSensor.Visible = false; sensorDetail.Visible = false;
                 }
             }
@@ -113,9 +113,9 @@ internal partial class Studio : Form
 
         rpmLabel.Text = "Nome salvo.";
         }
-    static bool MatchesHandle(Tuple<IntPtr, uint> window, IntPtr gpu)
+    static bool MatchesHandle(Tuple<IntPtr, uint> channel, IntPtr gpu)
         {
-        return window.Item1 == gpu;
+        return channel.Item1 == gpu;
         }
     async void OpenLights(object sender, EventArgs e)
         {
@@ -131,10 +131,10 @@ internal partial class Studio : Form
         page.ClientSizeChanged += delegate { fit(); };
         page.ControlAdded += delegate { fit(); };
         }
-    void OpenForge(object sender, EventArgs e)
+    void OpenSpecs(object sender, EventArgs e)
         {
         var page = sender as FlowLayoutPanel;
-        var detected = (FlowLayoutPanel)page.Controls["forgeDetected"]; var notes = (TextBox)page.Controls["forgeNotes"]; var result = (Label)page.Controls["forgeResult"];
+        var detected = (FlowLayoutPanel)page.Controls["specsDetected"]; var notes = (TextBox)page.Controls["specsNotes"]; var result = (Label)page.Controls["specsResult"];
         page.Controls.Add(Command("Salvar componentes", delegate { using (RegistryKey key = Registry.CurrentUser.CreateSubKey(settingsPath)) key.SetValue("Componentes", notes.Text); result.Text = "Componentes salvos."; }));
         EventHandler inventory = async delegate
             {

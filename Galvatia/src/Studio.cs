@@ -74,7 +74,7 @@ internal partial class Studio : Form
     static extern bool PrintWindow(IntPtr window, IntPtr dc, uint flags);
 
     [DllImport("kernel32")]
-    static extern bool GetSystemTimes(out ulong i, out ulong k, out ulong u);
+    static extern bool GetSystemTimes(out ulong idle, out ulong kernel, out ulong user);
 
     [DllImport("nvml.dll")] static extern int nvmlInit_v2();
     [DllImport("nvml.dll")] static extern int nvmlShutdown();
@@ -91,7 +91,7 @@ internal partial class Studio : Form
     [DllImport("nvml.dll")] static extern int nvmlDeviceGetFanSpeedRPM(IntPtr gpu, ref FanRpm reading);
     [DllImport("nvml.dll")] static extern int nvmlDeviceGetFanSpeed_v2(IntPtr gpu, uint channel, out uint value);
 
-    bool nv;
+    bool nvmlStarted;
     ulong idle, kernel, user;
     bool searching;
     static readonly string[] effectNames = {"Estática","Respiração","Rainbow","Aurora","Pôr do sol","Maré","Estrobo","Gota","Musical"};

@@ -1,8 +1,9 @@
 #!/usr/bin/env python3
 """Stand-in for Pulse 1993's update server and account API, the HTTPS hosts the code names:
-https://updates.example/ (Studio.Types.cs New(): GET /updates/latest.json; Studio.Account.cs
-DownloadAvailableUpdate: GET /downloads/<file>) and https://studio-updates.example/ (Studio.cs
-updateOrigin; AccountRequest: POST /api/account/cli/<action>). Python 3 standard library only.
+https://updates.example/ (Studio.Types.cs FetchLatestRelease: GET /updates/latest.json;
+Studio.Account.cs DownloadAvailableUpdate: GET /downloads/<file>) and
+https://studio-updates.example/ (Studio.cs updateOrigin; AccountRequest: POST
+/api/account/cli/<action>). Python 3 standard library only.
 Both names point at 127.0.0.1 and carry a certificate from a local CA that Mono trusts: run
 stubs/services/setup-hosts.sh first (start.sh does). One server answers both names.
 

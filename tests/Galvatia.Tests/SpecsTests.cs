@@ -11,16 +11,16 @@ public class SpecsTests
         StudioHost.ResetSettings();
         using (Form studio = StudioHost.Start())
         {
-            var detected = StudioHost.Find<FlowLayoutPanel>(studio, p => p.Name == "forgeDetected");
+            var detected = StudioHost.Find<FlowLayoutPanel>(studio, p => p.Name == "specsDetected");
             Assert.True(StudioHost.Until(() => detected.Controls.Cast<Control>().Any(c => c.Text == "PLACA-MÃE")));
             Assert.StartsWith("Consulta indisponível: ", detected.Controls[1].Text);
             StudioHost.Button(studio, "Especificações").PerformClick();
-            StudioHost.Find<TextBox>(studio, t => t.Name == "forgeNotes").Text = "Fonte: Corsair RM750 · Gabinete: Lian Li O11";
+            StudioHost.Find<TextBox>(studio, t => t.Name == "specsNotes").Text = "Fonte: Corsair RM750 · Gabinete: Lian Li O11";
             StudioHost.Button(studio, "Salvar componentes").PerformClick();
-            Assert.Equal("Componentes salvos.", StudioHost.Find<Label>(studio, l => l.Name == "forgeResult").Text);
+            Assert.Equal("Componentes salvos.", StudioHost.Find<Label>(studio, l => l.Name == "specsResult").Text);
         }
         using (Form again = StudioHost.Create())
-            Assert.Equal("Fonte: Corsair RM750 · Gabinete: Lian Li O11", StudioHost.Find<TextBox>(again, t => t.Name == "forgeNotes").Text);
+            Assert.Equal("Fonte: Corsair RM750 · Gabinete: Lian Li O11", StudioHost.Find<TextBox>(again, t => t.Name == "specsNotes").Text);
     }
 
     // Under Mono WMI is not implemented, so every section reports its query unavailable, and the

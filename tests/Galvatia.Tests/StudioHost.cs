@@ -44,7 +44,7 @@ static class StudioHost
         return studio;
     }
 
-    /// <summary>Creates the form and shows it, which runs its start-up (Studio_Load).</summary>
+    /// <summary>Creates the form and shows it, which runs its start-up (Studio_Shown).</summary>
     public static Form Start()
     {
         Form studio = Create();
