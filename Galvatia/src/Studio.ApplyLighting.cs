@@ -86,9 +86,9 @@ partial class Studio : Form
     async void ApplySharedColor(ComboBox mode, Color shared)
     {
         foreach (var key in effectPickers.Keys) {
-            // Masking with 16777215 drops the alpha byte, keeping 0xRRGGBB; opaque red 0xFFFF0000
+            // Masking with 0xFFFFFF drops the alpha byte, keeping 0xRRGGBB; opaque red 0xFFFF0000
             // becomes 0xFF0000.
-            draft[key] = new LightChoice { Mode = mode.Text, Rgb = shared.ToArgb() & 16777215 };
+            draft[key] = new LightChoice { Mode = mode.Text, Rgb = shared.ToArgb() & 0xFFFFFF };
             LoadRow(key);
         }
         await UseLighting(false);
@@ -114,8 +114,8 @@ partial class Studio : Form
             using (var dlg = new ColorDialog { FullOpen = true, Color = Color.Blue }) {
                 if (dlg.ShowDialog() != DialogResult.OK) return;
                 // Six uppercase hex digits with leading zeros, so blue shows as 0000FF.
-                var hex = (dlg.Color.ToArgb() & 16777215).ToString("X6");
-                var rgb = dlg.Color.ToArgb() & 16777215;
+                var hex = (dlg.Color.ToArgb() & 0xFFFFFF).ToString("X6");
+                var rgb = dlg.Color.ToArgb() & 0xFFFFFF;
                 await Task.Run(() => hardware.Send(1, 0, 0, rgb));
                 boardStatus.Text = "Cor #" + hex + " enviada à controladora.";
             }
@@ -137,7 +137,7 @@ partial class Studio : Form
         try {
             using (var dlg = new ColorDialog { FullOpen = true }) {
                 if (dlg.ShowDialog() != DialogResult.OK) return;
-                var rgb = dlg.Color.ToArgb() & 16777215;
+                var rgb = dlg.Color.ToArgb() & 0xFFFFFF;
                 await Task.Run(() => hardware.Send(2, 0, 0, rgb));
                 memStatus.Text = "Cor confirmada nos dois módulos.";
             }

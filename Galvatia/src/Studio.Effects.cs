@@ -128,7 +128,7 @@ internal partial class Studio : Form
         int palette = mode == 16 ? 0xFF681A : mode == 7 ? 0x0F9CFF : choice.Rgb;
         if (target == "GPU")
         {
-            await Task.Run(() => (effectGpu ?? (effectGpu = new StrixLighting())).NativeEffect(mode == 16 ? 2 : mode, Color.FromArgb(-16777216 | palette), 4 - speedStep));
+            await Task.Run(() => (effectGpu ?? (effectGpu = new StrixLighting())).NativeEffect(mode == 16 ? 2 : mode, Color.FromArgb(-0x1000000 | palette), 4 - speedStep));
             return true;
         }
         if (target != "Placa-mãe" && target != "Memória") return false;
@@ -171,7 +171,7 @@ internal partial class Studio : Form
         }
         if (bands.HasValue && (target == "Placa-mãe" || target == "Memória"))
         {
-            await Task.Run(() => hardware.Send(13, target == "Memória" ? 2 : 1, (int)(bands.Value >> widgetHeader), (int)bands.Value));
+            await Task.Run(() => hardware.Send(13, target == "Memória" ? 2 : 1, (int)(bands.Value >> 32), (int)bands.Value));
             return;
         }
         if (target == "Placa-mãe" || target == "Memória")

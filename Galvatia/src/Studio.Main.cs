@@ -205,7 +205,7 @@ internal partial class Studio: Form
         {
             Color swatch = colors[index];
             string name = names[index];
-            Button colorButton = new Button { Width = widgetHeader, Height = widgetHeader, FlatStyle = FlatStyle.Flat, AccessibleName = name, Margin = new Padding(2), Cursor = Cursors.Hand };
+            Button colorButton = new Button { Width = 32, Height = 32, FlatStyle = FlatStyle.Flat, AccessibleName = name, Margin = new Padding(2), Cursor = Cursors.Hand };
             colorButton.FlatAppearance.BorderSize = 0;
             colorButton.Click += (a,b) => ApplyThemeColor(swatch);
             // A focused swatch gets a 3-pixel accent border, and the others a thin grey one.

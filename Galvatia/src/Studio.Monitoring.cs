@@ -23,7 +23,7 @@ internal partial class Studio : Form {
             // Two samples taken in the same tick give a total of zero. In that case cpuLoad stays
             // null and the chart shows a gap instead of dividing by zero.
             if (total != 0) {
-                double load = 100d * (1d - (double)(idleNow - idle) / (double)total);
+                double load = 100d * (1d - (double)(idleNow - idle) / total);
                 cpuLoad = load;
                 Metric("cpu", load.ToString("0.#") + " %");
             }
@@ -121,7 +121,7 @@ internal partial class Studio : Form {
 
     static Color EffectColor(string mode, int rgb, double time, double level, int position) {
         // The alpha byte is forced to 255, so only the low 24 bits of rgb matter.
-        Color color = Color.FromArgb(-16777216 | rgb);
+        Color color = Color.FromArgb(-0x1000000 | rgb);
         if (mode == "Rainbow") {
             double angle = time * 0.45;
             // The three channels are 2.0944 rad, or 120°, apart, so the hue cycles while the
@@ -296,7 +296,7 @@ internal partial class Studio : Form {
         // Index 1 has no automatic command in this branch. It falls through to the else if below
         // and sends command 8.
         if (auto && index != 1) {
-            hardware.Send((byte)11, index == 0 ? -1 : gpuIndices[fanGpus[index - 2]], 0, 0);
+            hardware.Send(11, index == 0 ? -1 : gpuIndices[fanGpus[index - 2]], 0, 0);
             if (index >= 2)
                 for (int i = 0; i < channels.Count; i++)
                     if (channels[i].Item1 == fanGpus[index - 2]) manual.Remove(i);

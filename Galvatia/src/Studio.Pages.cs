@@ -56,7 +56,7 @@ partial class Studio : Form {
         // the same device.
         if (effectPickers.ContainsKey(id)) return;
         var row = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new Padding(0, 3, 0, 3) };
-        row.Controls.Add(new Label { Text = label, Width = 158, Height = widgetHeader, AutoEllipsis = true, TextAlign = ContentAlignment.MiddleLeft });
+        row.Controls.Add(new Label { Text = label, Width = 158, Height = 32, AutoEllipsis = true, TextAlign = ContentAlignment.MiddleLeft });
         var mode = new ComboBox { Width = 125, DropDownStyle = ComboBoxStyle.DropDownList };
         mode.Items.Add("Manter");
         mode.Items.AddRange(effectNames);
@@ -464,8 +464,8 @@ partial class Studio : Form {
         var navRail = new Panel { Dock = DockStyle.Left, Width = 178, BackColor = rail };
         side.Dock = DockStyle.Fill; side.AutoScroll = true;
         navRail.Controls.Add(side);
-        navRail.Controls.Add(new Label { Dock = DockStyle.Bottom, Height = widgetHeader, Padding = new Padding(18, 4, 0, 0),
-            ForeColor = Color.FromArgb(145, 164, 175), Text = "Versão 0.15.2" });
+        navRail.Controls.Add(new Label { Dock = DockStyle.Bottom, Height = 32, Padding = new Padding(18, 4, 0, 0),
+            ForeColor = Color.FromArgb(145, 164, 175), Text = "Versão " + edition });
         Controls.Add(navRail);
         var heading = new Label { Dock = DockStyle.Top, Height = 74, Padding = new Padding(24, 12, 0, 0), TextAlign = ContentAlignment.MiddleLeft,
             Font = new Font("Segoe UI", 24f, FontStyle.Bold), BackColor = surface };

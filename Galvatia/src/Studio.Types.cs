@@ -56,7 +56,7 @@ partial class Studio : Form {
    if(IsDisposed || Disposing) return;
    availableRelease = IsNewer(release) ? release : null;
    downloadUpdate.Visible = availableRelease!=null;
-   if(availableRelease==null) { updateStatus.Text="O Pulse está atualizado · 0.15.2"; return; }
+   if(availableRelease==null) { updateStatus.Text="O Pulse está atualizado · " + edition; return; }
    string version=release.Version.ToString();
    updateStatus.Text="Atualização disponível: " + version;
    // Automatic checks announce each version only once. Manual checks only update the status text.

@@ -410,7 +410,7 @@ internal partial class Studio : Form
 
     void AddDateWidgets(Control page)
     {
-        using (RegistryKey saved = Registry.CurrentUser.OpenSubKey(@"Software\PulseStudio"))
+        using (RegistryKey saved = Registry.CurrentUser.OpenSubKey(settingsPath))
         {
             if (saved != null)
             {
