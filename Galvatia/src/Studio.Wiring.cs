@@ -117,7 +117,7 @@ internal partial class Studio : Form
         {
         return channel.Item1 == gpu;
         }
-    async void OpenLights(object sender, EventArgs e)
+    async void ToggleChannelList(object sender, EventArgs e)
         {
         channelList.Visible = !channelList.Visible;
         rpmEnabled = channelList.Visible;

@@ -9,7 +9,7 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Xunit;
 
-/// <summary>Job 9 against the Chroma stand-in (stubs/services/chroma.py, run by stubs/host.sh).</summary>
+/// <summary>The Integrations page against the Chroma stand-in (stubs/services/chroma.py, run by stubs/host.sh).</summary>
 public class IntegrationsTests
 {
     static readonly JavaScriptSerializer Json = new JavaScriptSerializer();

@@ -12,7 +12,7 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Xunit;
 
-/// <summary>Jobs 13, 14 and 15 against the update/account stand-in (stubs/services/updates.py).</summary>
+/// <summary>Updates, the account and the USB screen, against the update/account stand-in (stubs/services/updates.py).</summary>
 public class OptionsServicesTests
 {
     const string Sha = "20919cd1f9550ef539a432a05e577b9f3ea6438a5c7af02e2bf94413a6313c36";
