@@ -23,14 +23,14 @@ partial class Studio : Form {
   /// </summary>
   public string FileName { get { return "Pulse1993-" + Version + (Installer ? "-x64.msi" : "-Windows-x64.zip"); } }
   public static PulseRelease Parse(string json) {
-   var m = new JavaScriptSerializer().Deserialize<Dictionary<string,string>>(json);
-   Version v; string h;
-   if(m==null || !m.TryGetValue("version", out h) || !Version.TryParse(h, out v) || v.Build<0 || v.Revision!=-1 || v.ToString()!=h || !m.TryGetValue("sha256", out h) || h==null || !Regex.IsMatch(h,"^[a-fA-F0-9]{64}$")) throw new InvalidDataException("Versão inválida.");
-   string installer; bool has = m.TryGetValue("installerSha256", out installer);
+   var fields = new JavaScriptSerializer().Deserialize<Dictionary<string,string>>(json);
+   Version version; string text;
+   if(fields==null || !fields.TryGetValue("version", out text) || !Version.TryParse(text, out version) || version.Build<0 || version.Revision!=-1 || version.ToString()!=text || !fields.TryGetValue("sha256", out text) || text==null || !Regex.IsMatch(text,"^[a-fA-F0-9]{64}$")) throw new InvalidDataException("Versão inválida.");
+   string installer; bool has = fields.TryGetValue("installerSha256", out installer);
    if(has && (installer==null || !Regex.IsMatch(installer,"^[a-fA-F0-9]{64}$"))) throw new InvalidDataException("Instalador inválido.");
    // When installerSha256 is present it replaces the zip hash, and the release switches to the
    // .msi file name.
-   return new PulseRelease{Version=v, Hash=has?installer:h, Installer=has};
+   return new PulseRelease{Version=version, Hash=has?installer:text, Installer=has};
   }
  }
  private static PulseRelease FetchLatestRelease() {
