@@ -329,8 +329,8 @@ internal partial class Studio : Form {
         ShowInTaskbar = false; Hide();
     }
     private void ShowCompact() { ShowCompact(false); }
-    private void ShowCompact(bool datesOnly) {
-        onlyWidgets = datesOnly;
+    private void ShowCompact(bool widgetsOnly) {
+        onlyWidgets = widgetsOnly;
         if (compact == null) {
             compact = new Form { Text = "Pulse 1993 · Monitor", FormBorderStyle = FormBorderStyle.FixedToolWindow, ShowInTaskbar = false, ClientSize = new Size(304, 170), BackColor = rail, ForeColor = ink, Font = Font, Icon = Icon, StartPosition = FormStartPosition.Manual };
             ThemeFrame(compact);
@@ -359,9 +359,9 @@ internal partial class Studio : Form {
             };
         }
         // Widget mode is resizable with a 340×200 minimum; the plain compact view stays fixed.
-        compact.FormBorderStyle = datesOnly ? FormBorderStyle.SizableToolWindow : FormBorderStyle.FixedToolWindow;
-        compact.MinimumSize = datesOnly ? new Size(340, 200) : Size.Empty;
-        if (datesOnly) {
+        compact.FormBorderStyle = widgetsOnly ? FormBorderStyle.SizableToolWindow : FormBorderStyle.FixedToolWindow;
+        compact.MinimumSize = widgetsOnly ? new Size(340, 200) : Size.Empty;
+        if (widgetsOnly) {
             Rectangle work = Screen.FromControl(this).WorkingArea;
             // The saved board size is shrunk to fit the working area with some margin.
             compact.ClientSize = new Size(Math.Min(preferredWidgetSize.Width, work.Width - 24), Math.Min(preferredWidgetSize.Height, work.Height - 48));
