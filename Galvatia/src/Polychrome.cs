@@ -159,9 +159,9 @@ class Polychrome : IDisposable {
 							int pixel=i==13?25:i;
 							// Pixel indices whose bit is set in 0x1ffc (2 through 12) take red and
 							// green swapped on the wire; pixel 0, 1 and 25 take R,G,B as given.
-							bool rotated=(0x1ffc&(1<<pixel))!=0;
+							bool swapped=(0x1ffc&(1<<pixel))!=0;
 							hardware.WriteBlock(0x31,(byte)pixel);
-							hardware.WriteBlock(0x34,rotated?color.G:color.R,rotated?color.R:color.G,color.B);
+							hardware.WriteBlock(0x34,swapped?color.G:color.R,swapped?color.R:color.G,color.B);
 							hardware.boardPixels[i]=color.ToArgb();
 						}
 					}finally{hardware.Port(old);}

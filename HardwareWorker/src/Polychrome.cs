@@ -145,9 +145,9 @@ internal class Polychrome : IDisposable {
                         // Mask 0x1ffc covers logical LEDs 2 to 12; those take green and red
                         // swapped in the 0x34 block. The last pixel maps to logical LED 25,
                         // outside the mask, so it keeps R,G,B order.
-                        bool highDrive = (0x1ffc & (1 << logicalLed)) != 0;
+                        bool swapped = (0x1ffc & (1 << logicalLed)) != 0;
                         hardware.WriteBlock(0x31, (byte)logicalLed);
-                        hardware.WriteBlock(0x34, highDrive ? color.G : color.R, highDrive ? color.R : color.G, color.B);
+                        hardware.WriteBlock(0x34, swapped ? color.G : color.R, swapped ? color.R : color.G, color.B);
                         hardware.boardPixels[i]=color.ToArgb();
                     }
                 } finally { hardware.Port(previous); }
